@@ -1,0 +1,168 @@
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using Autodesk.AutoCAD.Geometry;
+using Autodesk.AutoCAD.GraphicsInterface;
+using Autodesk.AutoCAD.Runtime;
+using Dorvarix.Cad.Catalog;
+using Dorvarix.Cad.Core;
+using Dorvarix.Cad.UI;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using IGePoint3d = Autodesk.AutoCAD.Geometry.Point3d;
+using IGePoint3dCollection = global::Autodesk.AutoCAD.Geometry.Point3dCollection;
+using IGeVector3d = Autodesk.AutoCAD.Geometry.Vector3d;
+
+namespace Dorvarix.AutoCAD.Host;
+
+internal static partial class SpatialDrawingService
+{
+	internal readonly record struct SpatialContractResult(bool WallOk, bool DoorOk, bool WindowOk, bool MiterOk, bool InternalCapsOk, bool JoinedWallOk, bool ContinuationOk, bool ClosedWallOk, bool BranchJoinOk, bool CrossRunMergeOk, bool TemplateOk, bool InteriorDimensionsOk, bool DimensionMoveOk, int WallEntities, int SymbolEntities)
+	{
+		public bool WallOk { get; init; } = WallOk;
+		public bool DoorOk { get; init; } = DoorOk;
+		public bool WindowOk { get; init; } = WindowOk;
+		public bool MiterOk { get; init; } = MiterOk;
+		public bool InternalCapsOk { get; init; } = InternalCapsOk;
+		public bool JoinedWallOk { get; init; } = JoinedWallOk;
+		public bool ContinuationOk { get; init; } = ContinuationOk;
+		public bool ClosedWallOk { get; init; } = ClosedWallOk;
+		public bool BranchJoinOk { get; init; } = BranchJoinOk;
+		public bool CrossRunMergeOk { get; init; } = CrossRunMergeOk;
+		public bool TemplateOk { get; init; } = TemplateOk;
+		public bool InteriorDimensionsOk { get; init; } = InteriorDimensionsOk;
+		public bool DimensionMoveOk { get; init; } = DimensionMoveOk;
+		public int WallEntities { get; init; } = WallEntities;
+		public int SymbolEntities { get; init; } = SymbolEntities;
+		/// <summary>
+		/// Every one of the thirteen check flags must be true for success; WallEntities and
+		/// SymbolEntities are reported but never affect this result.
+		/// </summary>
+		public bool Succeeded => WallOk && DoorOk && WindowOk && MiterOk && InternalCapsOk && JoinedWallOk && ContinuationOk && ClosedWallOk && BranchJoinOk && CrossRunMergeOk && TemplateOk && InteriorDimensionsOk && DimensionMoveOk;
+	}
+
+	internal readonly partial struct WallEraseSelection : IEquatable<WallEraseSelection>
+	{
+		public WallEraseSelection(string RunId, int? SegmentIndex)
+		{
+			this.RunId = RunId;
+			this.SegmentIndex = SegmentIndex;
+		}
+
+		public string RunId { get; init; }
+		public int? SegmentIndex { get; init; }
+
+		public override string ToString()
+		{
+			StringBuilder builder = new StringBuilder();
+			builder.Append("WallEraseSelection");
+			builder.Append(" { ");
+			// PrintMembers always returns true, so a space always precedes the closing brace, e.g.
+			// "WallEraseSelection { RunId = r1, SegmentIndex = 2 }".
+			if (PrintMembers(builder))
+			{
+				builder.Append(' ');
+			}
+			builder.Append('}');
+			return builder.ToString();
+		}
+
+		private bool PrintMembers(StringBuilder builder)
+		{
+			builder.Append("RunId = ");
+			builder.Append(RunId);
+			builder.Append(", SegmentIndex = ");
+			// A null SegmentIndex prints as an empty string, giving "SegmentIndex = " with nothing
+			// after it; a null RunId likewise appends nothing.
+			builder.Append(SegmentIndex.ToString());
+			return true;
+		}
+
+		/// <summary>
+		/// Defined only as the negation of ==, so the two operators cannot disagree.
+		/// </summary>
+		public static bool operator !=(WallEraseSelection left, WallEraseSelection right) => !(left == right);
+	}
+
+	internal readonly record struct SpatialObjectCounts(int WallEntities, int SymbolEntities, int DoorOpenings, int WindowOpenings)
+	{
+		public int WallEntities { get; init; } = WallEntities;
+		public int SymbolEntities { get; init; } = SymbolEntities;
+		public int DoorOpenings { get; init; } = DoorOpenings;
+		public int WindowOpenings { get; init; } = WindowOpenings;
+	}
+
+	private readonly partial struct WallCommitResult : IEquatable<WallCommitResult>
+	{
+		/// <summary>
+		/// A null or any non-WallCommitResult object compares unequal; a match defers to the typed
+		/// Equals.
+		/// </summary>
+		public override bool Equals(object obj) => obj is WallCommitResult other && Equals(other);
+
+		public bool Equals(WallCommitResult other)
+		{
+			// Equality compares the four backing fields in order, with ordinal string comparison
+			// for the first.
+			return EqualityComparer<string>.Default.Equals(alx, other.alx)
+				&& EqualityComparer<int>.Default.Equals(aly, other.aly)
+				&& EqualityComparer<int>.Default.Equals(alz, other.alz)
+				&& EqualityComparer<bool>.Default.Equals(ama, other.ama);
+		}
+
+		/// <summary>
+		/// Lets callers write var (runId, segments, junctions, connected) = result.
+		/// </summary>
+		public void Deconstruct(out string RunId, out int SegmentCount, out int JunctionCount, out bool ConnectedExisting)
+		{
+			RunId = this.RunId;
+			SegmentCount = this.SegmentCount;
+			JunctionCount = this.JunctionCount;
+			ConnectedExisting = this.ConnectedExisting;
+		}
+	}
+
+	/// <summary>
+	/// Record equality compares the Left and Right array references, not their points, so two paths
+	/// with identical points built in separate arrays are unequal.
+	/// </summary>
+	private readonly record struct OffsetPath(IGePoint3d[] Left, IGePoint3d[] Right)
+	{
+		/// <summary>
+		/// The array is stored as given, so later writes to it by the caller show through this
+		/// value.
+		/// </summary>
+		public IGePoint3d[] Left { get; init; } = Left;
+		public IGePoint3d[] Right { get; init; } = Right;
+	}
+
+	/// <summary>
+	/// Holds the left and right edge points at the previous vertex, the current joint and the
+	/// candidate cursor position; equality compares all six points by value.
+	/// </summary>
+	private readonly record struct PreviewTail(
+		IGePoint3d PreviousLeft,
+		IGePoint3d PreviousRight,
+		IGePoint3d JointLeft,
+		IGePoint3d JointRight,
+		IGePoint3d CandidateLeft,
+		IGePoint3d CandidateRight)
+	{
+		public IGePoint3d PreviousLeft { get; init; } = PreviousLeft;
+
+		public IGePoint3d PreviousRight { get; init; } = PreviousRight;
+
+		public IGePoint3d JointLeft { get; init; } = JointLeft;
+
+		public IGePoint3d JointRight { get; init; } = JointRight;
+
+		public IGePoint3d CandidateLeft { get; init; } = CandidateLeft;
+
+		public IGePoint3d CandidateRight { get; init; } = CandidateRight;
+	}
+}
