@@ -51,7 +51,7 @@ internal sealed class AssetDropTarget : Autodesk.AutoCAD.Windows.DropTarget
                 ? new OperationResult(false, "재료 패턴은 ‘영역 채우기’에서 막힌 영역 안쪽을 클릭해 주세요.")
                 : asset.AutoHostsToWall
                     ? SpatialDrawingService.PlaceHostedAssetAt(document, asset, point)
-                    : BlockInsertionService.InsertAt(document, asset, point);
+                    : BlockInsertionService.InsertAt(document, asset, point, 0);
             args.Effect = Result.Succeeded
                 ? System.Windows.Forms.DragDropEffects.Copy
                 : System.Windows.Forms.DragDropEffects.None;

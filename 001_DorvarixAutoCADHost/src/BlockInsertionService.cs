@@ -719,7 +719,7 @@ internal static class BlockInsertionService
         if (!asset.InsertionAnchor.Equals("center", StringComparison.OrdinalIgnoreCase))
             return sourceReference.Position;
 
-        Geometry.Extents3d extents;
+        DatabaseServices.Extents3d extents;
         try
         {
             extents = sourceReference.GeometricExtents;
@@ -1185,7 +1185,7 @@ internal static class BlockInsertionService
             return;
 
         var hasGeometry = false;
-        var bounds = default(Geometry.Extents3d);
+        var bounds = default(DatabaseServices.Extents3d);
         foreach (var entity in entities)
         {
             try
@@ -1576,7 +1576,7 @@ internal static class BlockInsertionService
         }
     }
 
-    private static void EnsureRegApp(DatabaseServices.Database database, DatabaseServices.Transaction transaction)
+    internal static void EnsureRegApp(DatabaseServices.Database database, DatabaseServices.Transaction transaction)
     {
         var regApps = (DatabaseServices.RegAppTable)transaction.GetObject(database.RegAppTableId, DatabaseServices.OpenMode.ForRead);
         // Registration runs once per drawing, and later calls only read the table.

@@ -31,7 +31,7 @@ public sealed class DirectoryDwgReleaseCommands
         // No active document is allowed here, in which case the summary line is simply not
         // printed.
         Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage(
-            $"\nDORVARIX_DWG_DIRECTORY_NORMALIZE:{result.Passed}/{result.TotalFiles}:failed={result.Failed}\n");
+            $"\nDORVARIX_DWG_DIRECTORY_NORMALIZE:{result.NormalizedCount}/{result.SourceCount}:failed={result.FailedCount}\n");
     }
 
     [CommandMethod("DORVARIXNET-VERIFY-DIRECTORY-RELEASE", CommandFlags.Session)]

@@ -240,7 +240,7 @@ internal static class DirectoryDwgScaleNormalizationService
             blockers);
     }
 
-    private static BlockReference ReadOnlySingleModelSpaceReference(Database database, Transaction transaction)
+    internal static BlockReference ReadOnlySingleModelSpaceReference(Database database, Transaction transaction)
     {
         var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
         var model = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
@@ -268,7 +268,7 @@ internal static class DirectoryDwgScaleNormalizationService
         return reference;
     }
 
-    private static DirectoryDwgScaleState ReadScaleState(
+    internal static DirectoryDwgScaleState ReadScaleState(
         BlockReference reference,
         Transaction transaction,
         string units)

@@ -61,7 +61,7 @@ internal static partial class SpatialDrawingService
             var offsetFromStart = Convert.ToInt16(
                 values[3].Value,
                 System.Globalization.CultureInfo.InvariantCulture) == 0
-                ? null
+                ? (double?)null
                 : CadOpsSnapshotContract.Ratio(Convert.ToDouble(
                     values[4].Value,
                     System.Globalization.CultureInfo.InvariantCulture));
@@ -70,7 +70,7 @@ internal static partial class SpatialDrawingService
             var heightMm = Convert.ToInt16(
                 values[5].Value,
                 System.Globalization.CultureInfo.InvariantCulture) == 0
-                ? null
+                ? (double?)null
                 : CadOpsSnapshotContract.Millimetres(Convert.ToDouble(
                     values[6].Value,
                     System.Globalization.CultureInfo.InvariantCulture));

@@ -90,7 +90,7 @@ internal static class MaterialPatternFillService
             }
             hatch.Associative = true;
             AppendBoundaryLoops(hatch, boundaryIds, transaction);
-            hatch.XData = AssetMetadataCodec.Encode(asset, oversized: false);
+            hatch.XData = AssetMetadataCodec.Encode(asset, detached: false);
             // Each interactive fill gets a new id. Adopt instead reuses the caller's id so a
             // rebuilt fill keeps its identity.
             StoreStableFillId(hatch, transaction, $"cad-material-{Guid.NewGuid():N}");
@@ -226,7 +226,7 @@ internal static class MaterialPatternFillService
                     new ObjectIdCollection(new[] { holeId }));
             }
 
-            hatch.XData = AssetMetadataCodec.Encode(asset, oversized: false);
+            hatch.XData = AssetMetadataCodec.Encode(asset, detached: false);
             StoreStableFillId(hatch, transaction, stableFillId);
             hatch.EvaluateHatch(true);
             boundaryLayer.IsOff = true;

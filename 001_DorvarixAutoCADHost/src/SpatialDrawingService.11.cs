@@ -78,11 +78,6 @@ internal static partial class SpatialDrawingService
         public Vector3d Tangent => Start.GetVectorTo(End).GetNormal();
     }
 
-    private sealed partial record WallRunInfo(
-        string RunId,
-        IReadOnlyList<WallSegmentInfo> Segments,
-        bool IsGraph = false);
-
     /// <summary>
     /// Returns left and right offset polylines with one point per input vertex. Left is the
     /// +half-thickness side, the counter-clockwise normal of the travel direction. Throws when
@@ -368,6 +363,14 @@ internal static partial class SpatialDrawingService
             mode);
     }
 
+    /// <summary>True when the named sub-dictionary of parent exists and holds key.</summary>
+    private static bool DictionaryContains(DBDictionary parent, Transaction transaction, string dictionaryName, string key)
+    {
+        return parent.Contains(dictionaryName)
+            && transaction.GetObject(parent.GetAt(dictionaryName), OpenMode.ForRead) is DBDictionary dictionary
+            && dictionary.Contains(key);
+    }
+
     private static double ProjectDistance(
         WallSegmentInfo segment,
         Point3d point)
@@ -488,7 +491,7 @@ internal static partial class SpatialDrawingService
             Math.Round(point.Z, 6).ToString("R", CultureInfo.InvariantCulture));
     }
 
-    internal static void AddUnitParameter(ICollection<double> values, double value)
+    internal static void AddParameter(ICollection<double> values, double value)
     {
         // Accepts values within 1e-9 outside [0,1] and clamps them in, so endpoint hits from
         // rounding are not lost; other values are dropped.

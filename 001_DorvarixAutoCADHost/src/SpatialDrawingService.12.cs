@@ -6,8 +6,6 @@ using Autodesk.AutoCAD.Colors;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Dorvarix.Cad.Core.Services;
-using Dorvarix.Cad.Core.Ui;
 
 namespace Dorvarix.AutoCAD.Host;
 
@@ -20,6 +18,9 @@ internal static partial class SpatialDrawingService
         /// throws on an empty run.
         /// </summary>
         public double Thickness => Segments[0].Thickness;
+
+        public IReadOnlyDictionary<int, WallSegmentInfo> SegmentsByIndex =>
+            Segments.ToDictionary(segment => segment.SegmentIndex);
 
         public IReadOnlyList<Point3d> Vertices
         {

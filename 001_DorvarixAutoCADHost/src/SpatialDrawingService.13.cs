@@ -55,7 +55,7 @@ internal static partial class SpatialDrawingService
     /// Pairs the world point with its position on the run so callers need not recompute one from
     /// the other.
     /// </summary>
-    private readonly record struct WallEndpoint(Point3d Point, int SegmentIndex, double Distance);
+    private readonly record struct WallEndpoint(Point3d Point, bool AtStart, int SegmentIndex, double Distance);
 
     private readonly record struct WallCommitResult(
         string RunId,

@@ -46,7 +46,7 @@ internal static partial class SpatialDrawingService
 		public bool Succeeded => WallOk && DoorOk && WindowOk && MiterOk && InternalCapsOk && JoinedWallOk && ContinuationOk && ClosedWallOk && BranchJoinOk && CrossRunMergeOk && TemplateOk && InteriorDimensionsOk && DimensionMoveOk;
 	}
 
-	internal readonly partial struct WallEraseSelection : IEquatable<WallEraseSelection>
+	internal readonly record struct WallEraseSelection
 	{
 		public WallEraseSelection(string RunId, int? SegmentIndex)
 		{
@@ -82,11 +82,6 @@ internal static partial class SpatialDrawingService
 			builder.Append(SegmentIndex.ToString());
 			return true;
 		}
-
-		/// <summary>
-		/// Defined only as the negation of ==, so the two operators cannot disagree.
-		/// </summary>
-		public static bool operator !=(WallEraseSelection left, WallEraseSelection right) => !(left == right);
 	}
 
 	internal readonly record struct SpatialObjectCounts(int WallEntities, int SymbolEntities, int DoorOpenings, int WindowOpenings)
@@ -95,36 +90,6 @@ internal static partial class SpatialDrawingService
 		public int SymbolEntities { get; init; } = SymbolEntities;
 		public int DoorOpenings { get; init; } = DoorOpenings;
 		public int WindowOpenings { get; init; } = WindowOpenings;
-	}
-
-	private readonly partial struct WallCommitResult : IEquatable<WallCommitResult>
-	{
-		/// <summary>
-		/// A null or any non-WallCommitResult object compares unequal; a match defers to the typed
-		/// Equals.
-		/// </summary>
-		public override bool Equals(object obj) => obj is WallCommitResult other && Equals(other);
-
-		public bool Equals(WallCommitResult other)
-		{
-			// Equality compares the four backing fields in order, with ordinal string comparison
-			// for the first.
-			return EqualityComparer<string>.Default.Equals(alx, other.alx)
-				&& EqualityComparer<int>.Default.Equals(aly, other.aly)
-				&& EqualityComparer<int>.Default.Equals(alz, other.alz)
-				&& EqualityComparer<bool>.Default.Equals(ama, other.ama);
-		}
-
-		/// <summary>
-		/// Lets callers write var (runId, segments, junctions, connected) = result.
-		/// </summary>
-		public void Deconstruct(out string RunId, out int SegmentCount, out int JunctionCount, out bool ConnectedExisting)
-		{
-			RunId = this.RunId;
-			SegmentCount = this.SegmentCount;
-			JunctionCount = this.JunctionCount;
-			ConnectedExisting = this.ConnectedExisting;
-		}
 	}
 
 	/// <summary>

@@ -12,14 +12,15 @@ internal static partial class SpatialDrawingService
         CadOpsSnapshot snapshot,
         IReadOnlyList<AssetDefinition> catalog)
     {
+        double FromMillimetres(double millimetres) => ToDrawingUnits(database, millimetres);
         EnsureInfrastructure(database, transaction);
         // Snapshot coordinates and lengths are in millimetres and are converted to drawing units
         // before any geometry work.
         var snapshotWalls = snapshot.Walls.Select(wall => new SnapshotWallBinding(
-            wall,
+            wall, new WallSegmentInfo(wall.RunId, wall.SegmentIndex,
             new Point3d(FromMillimetres(wall.Start.X), FromMillimetres(wall.Start.Y), FromMillimetres(wall.Start.Z)),
             new Point3d(FromMillimetres(wall.End.X), FromMillimetres(wall.End.Y), FromMillimetres(wall.End.Z)),
-            FromMillimetres(wall.LengthMillimetres))).ToArray();
+            FromMillimetres(wall.ThicknessMillimetres)))).ToArray();
         var rebuiltRuns = new List<SnapshotRunBinding>();
         var hostsBySnapshotWallId = new Dictionary<string, SnapshotWallHost>(StringComparer.Ordinal);
         // Groups and components are taken in ordinal key order so that rebuilt runs, derived ids
@@ -225,6 +226,7 @@ internal static partial class SpatialDrawingService
         IReadOnlyList<CadOpsMaterialFill> materialFills,
         IReadOnlyList<AssetDefinition> catalog)
     {
+        double FromMillimetres(double millimetres) => ToDrawingUnits(database, millimetres);
         if (materialFills.Count == 0)
         {
             return (0, 0);

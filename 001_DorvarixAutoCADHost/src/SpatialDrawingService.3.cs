@@ -11,7 +11,7 @@ namespace Dorvarix.AutoCAD.Host;
 
 internal static partial class SpatialDrawingService
 {
-    private static (int Imported, int Fallback, int HostFallback) AdoptSnapshotFixtures(
+    private static (int Placed, int Unresolved, int Unhosted) AdoptSnapshotFixtures(
         Database database, Transaction transaction, IReadOnlyList<CadOpsFixture> fixtures,
         IReadOnlyList<AssetDefinition> catalog, IReadOnlyDictionary<string, SnapshotWallHost> parentHosts)
     {
@@ -138,7 +138,7 @@ internal static partial class SpatialDrawingService
         Document document, AssetDefinition asset, Point3d pickedPoint)
     {
         if (!asset.AutoHostsToWall)
-            return BlockInsertionService.InsertAt(document, asset, pickedPoint);
+            return BlockInsertionService.InsertAt(document, asset, pickedPoint, 0);
         if (!TryFindNearestWallSegment(
             document.Database, pickedPoint, out var wall, out var parameter))
             return new OperationResult(

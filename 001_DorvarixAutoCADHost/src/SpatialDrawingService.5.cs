@@ -32,7 +32,7 @@ internal static partial class SpatialDrawingService
         // The end is extended first, then the start. Extending the start renumbers the segments,
         // so each continuation is read fresh from the database instead of reusing the run built
         // above.
-        var continuation = ReadWallContinuation(document.Database, runId, endpoint: false);
+        var continuation = ReadWallContinuation(document.Database, runId, prepend: false);
         ExtendWallRun(
             document,
             continuation,
@@ -40,7 +40,7 @@ internal static partial class SpatialDrawingService
                 continuation.Run.Vertices[^1],
                 new Point3d(20000, 25000, 0)
             ]);
-        var reverseContinuation = ReadWallContinuation(document.Database, runId, endpoint: true);
+        var reverseContinuation = ReadWallContinuation(document.Database, runId, prepend: true);
         ExtendWallRun(
             document,
             reverseContinuation,
@@ -87,7 +87,7 @@ internal static partial class SpatialDrawingService
         }
         CreateOpening(document, branchRun.Segments[0], OpeningKind.Window, 2000, 1200, 1, true, "fixture-branch-window");
 
-        var branchContinuation = ReadWallContinuation(document.Database, branchRunId, endpoint: false);
+        var branchContinuation = ReadWallContinuation(document.Database, branchRunId, prepend: false);
         var branchAnchor = new Point3d(30000, 30000, 0);
         ExtendWallRun(
             document,

@@ -204,7 +204,7 @@ internal static partial class SpatialDrawingService
 
     private static void RemoveOpening(Document document, OpeningInfo opening)
     {
-        using var _ = document.LockDocument();
+        using var documentLock = document.LockDocument();
         using var transaction = document.Database.TransactionManager.StartTransaction();
         foreach (var id in ModelSpace(document.Database, transaction, OpenMode.ForWrite).Cast<ObjectId>().ToArray())
         {

@@ -286,7 +286,7 @@ internal static partial class SpatialDrawingService
                         .Select(TryReadOpsClosedPolyline)
                         .Where(ring => ring is not null)
                         .Select(ring => ring!)
-                        .OrderByDescending(ring => Math.Abs(SignedArea(ring)))
+                        .OrderByDescending(ring => Math.Abs(DoubledSignedArea(ring)))
                         .ToArray();
                     if (rings.Length == 0)
                     {
@@ -329,7 +329,7 @@ internal static partial class SpatialDrawingService
                 continue;
             }
 
-            ExternalPlacementTransform xform = BlockInsertionService.ReadExternalPlacementTransform(block, transaction);
+            BlockInsertionService.ExternalPlacementTransform xform = BlockInsertionService.ReadExternalPlacementTransform(block, transaction);
             ImportedFixtureHostBinding? host = ReadImportedFixtureHost(block, transaction);
             string? wallId = null;
             double? t = null;
@@ -338,7 +338,7 @@ internal static partial class SpatialDrawingService
             // Wall attachment is exported only when the host's wall id is in this snapshot and has
             // a non-zero length. Otherwise the fixture is exported as "free", with no wall, t or
             // side.
-            if (host is not null && !string.IsNullOrWhiteSpace(host.ParentWallId) && segmentInfos.TryGetValue(host.ParentWallId, out WallSegmentInfo? hostSegment) &&
+            if (host is not null && !string.IsNullOrWhiteSpace(host.ParentWallId) && segmentInfos.TryGetValue(host.ParentWallId, out WallSegmentInfo hostSegment) &&
                 hostSegment.Length > Epsilon)
             {
                 wallId = host.ParentWallId;
