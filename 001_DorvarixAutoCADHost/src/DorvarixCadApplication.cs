@@ -1,11 +1,14 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 
 [assembly: ExtensionApplication(typeof(Dorvarix.AutoCAD.Host.DorvarixCadApplication))]
 [assembly: CommandClass(typeof(Dorvarix.AutoCAD.Host.DorvarixCadCommands))]
 [assembly: CommandClass(typeof(Dorvarix.AutoCAD.Host.DorvarixCatalogCommands))]
 [assembly: CommandClass(typeof(Dorvarix.AutoCAD.Host.DorvarixProjectCommands))]
+[assembly: CommandClass(typeof(Dorvarix.AutoCAD.Host.DirectoryDwgAuditCommands))]
+[assembly: CommandClass(typeof(Dorvarix.AutoCAD.Host.DirectoryDwgReleaseCommands))]
 
 namespace Dorvarix.AutoCAD.Host;
 
@@ -31,12 +34,19 @@ public sealed class DorvarixCadApplication : IExtensionApplication
         string? command = null;
         var erased = new List<SpatialDrawingService.WallEraseSelection>();
         var moved = new List<ObjectId>();
+        var picked = new Dictionary<ObjectId, Point3d>();
         document.CommandWillStart += (_, args) => command = args.GlobalCommandName;
+        // A wall picked at a point loses only the segment nearest that point.
+        document.Editor.SelectionAdded += (_, args) =>
+        {
+            foreach (var selected in args.AddedObjects)
+                if (selected.GetPickPoints() is [var pick, ..]) picked[selected.ObjectId] = pick.PointOnLine;
+        };
         // The plug-in's own commands rebuild walls themselves; only other commands are followed.
         document.Database.ObjectErased += (_, args) =>
         {
             if (args.Erased && command is not null && !command.StartsWith("DORVARIXNET-", StringComparison.OrdinalIgnoreCase)
-                && SpatialDrawingService.TryGetManagedWallEraseSelection(args.DBObject, out var selection))
+                && SpatialDrawingService.TryGetManagedWallEraseSelection(args.DBObject, picked.TryGetValue(args.DBObject.ObjectId, out var point) ? point : null, out var selection))
                 erased.Add(selection);
         };
         document.Database.ObjectModified += (_, args) =>
@@ -55,6 +65,7 @@ public sealed class DorvarixCadApplication : IExtensionApplication
             if (moved.Count > 0) results.Add(SpatialDrawingService.RehostMovedOpeningBlocks(document, moved.ToArray()));
             erased.Clear();
             moved.Clear();
+            picked.Clear();
             foreach (var result in results) document.Editor.WriteMessage($"\n[DORVARIX] {result.Message}\n");
         };
     }

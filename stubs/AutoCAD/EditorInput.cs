@@ -11,7 +11,7 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.EditorInput;
 
-public enum PromptStatus { None = 5000, OK = 5100, Keyword = -5005, Cancel = -5002 }
+public enum PromptStatus { None = 5000, OK = 5100, Keyword = -5005, Cancel = -5002, Error = -5001 }
 
 public enum SamplerStatus { OK = 0, NoChange = 1, Cancel = 2 }
 
@@ -200,6 +200,67 @@ public sealed class PromptEntityResult : PromptResult
     public Point3d PickedPoint { get; }
 }
 
+public sealed class PromptSelectionOptions : PromptOptions
+{
+    public PromptSelectionOptions() : base("\nSelect objects") { }
+
+    internal override bool AllowsNone => true;
+}
+
+public sealed class PromptSelectionResult : PromptResult
+{
+    internal PromptSelectionResult(PromptStatus status, SelectionSet? value = null) : base(status, "") => Value = value;
+
+    public SelectionSet? Value { get; }
+}
+
+/// <summary>The objects picked at a selection prompt, each with the point it was picked at.</summary>
+public sealed class SelectionSet : IEnumerable<SelectedObject>
+{
+    private readonly IReadOnlyList<SelectedObject> items;
+
+    internal SelectionSet(IReadOnlyList<SelectedObject> items) => this.items = items;
+
+    public int Count => items.Count;
+
+    public ObjectId[] GetObjectIds() => items.Select(item => item.ObjectId).ToArray();
+
+    public IEnumerator<SelectedObject> GetEnumerator() => items.GetEnumerator();
+
+    System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+}
+
+public sealed class SelectedObject
+{
+    private readonly Point3d pickedPoint;
+
+    internal SelectedObject(ObjectId objectId, Point3d pickedPoint)
+    {
+        ObjectId = objectId;
+        this.pickedPoint = pickedPoint;
+    }
+
+    public ObjectId ObjectId { get; }
+
+    public PickPointDescriptor[] GetPickPoints() => [new PickPointDescriptor(pickedPoint)];
+}
+
+public readonly struct PickPointDescriptor
+{
+    internal PickPointDescriptor(Point3d pointOnLine) => PointOnLine = pointOnLine;
+
+    public Point3d PointOnLine { get; }
+}
+
+public sealed class SelectionAddedEventArgs : EventArgs
+{
+    internal SelectionAddedEventArgs(SelectionSet addedObjects) => AddedObjects = addedObjects;
+
+    public SelectionSet AddedObjects { get; }
+}
+
+public delegate void SelectionAddedEventHandler(object sender, SelectionAddedEventArgs e);
+
 public sealed class PromptDoubleResult : PromptResult
 {
     internal PromptDoubleResult(PromptStatus status, double value = 0, string stringResult = "") : base(status, stringResult) => Value = value;
@@ -329,6 +390,30 @@ public sealed class Editor
             return new PromptEntityResult(PromptStatus.OK, entity.ObjectId, point);
         }
     }
+
+    /// <summary>One pick a line until an empty line; each pick is announced through SelectionAdded.</summary>
+    public PromptSelectionResult GetSelection(PromptSelectionOptions options)
+    {
+        var selected = new List<SelectedObject>();
+        while (true)
+        {
+            var (status, answer) = Ask(options, options.Shown());
+            if (status == PromptStatus.Cancel) return new PromptSelectionResult(PromptStatus.Cancel);
+            if (status != PromptStatus.OK) break;
+            if (Pick(answer) is not [var (entity, point), ..])
+            {
+                WriteMessage("\n*Invalid selection*");
+                continue;
+            }
+            if (selected.Any(item => item.ObjectId == entity.ObjectId)) continue;
+            var added = new SelectedObject(entity.ObjectId, point);
+            selected.Add(added);
+            SelectionAdded?.Invoke(this, new SelectionAddedEventArgs(new SelectionSet([added])));
+        }
+        return selected.Count == 0 ? new PromptSelectionResult(PromptStatus.Error) : new PromptSelectionResult(PromptStatus.OK, new SelectionSet(selected));
+    }
+
+    public event SelectionAddedEventHandler? SelectionAdded;
 
     public PromptDoubleResult GetDouble(PromptDoubleOptions options)
     {

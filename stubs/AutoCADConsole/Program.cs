@@ -88,23 +88,16 @@ void Invoke(MethodInfo method)
     method.Invoke(target, null);
 }
 
-// ERASE: one entity a line until an empty line, then erased in one transaction (each raises Database.ObjectErased).
+// ERASE: one entity a line until an empty line (a selection prompt), then erased in one transaction (each raises Database.ObjectErased).
 void Erase()
 {
-    var picked = new List<ObjectId>();
-    while (true)
-    {
-        var selection = editor.GetEntity(new PromptEntityOptions("\nSelect objects") { AllowNone = true });
-        if (selection.Status == PromptStatus.Cancel) return;
-        if (selection.Status != PromptStatus.OK) break;
-        if (!picked.Contains(selection.ObjectId)) picked.Add(selection.ObjectId);
-    }
-
+    var selection = editor.GetSelection(new PromptSelectionOptions());
+    if (selection.Status != PromptStatus.OK) return;
     using var documentLock = document.LockDocument();
     using var transaction = document.Database.TransactionManager.StartTransaction();
-    foreach (var id in picked) transaction.GetObject(id, OpenMode.ForWrite).Erase();
+    foreach (var id in selection.Value!.GetObjectIds()) transaction.GetObject(id, OpenMode.ForWrite).Erase();
     transaction.Commit();
-    editor.WriteMessage($"\n{picked.Count} erased.");
+    editor.WriteMessage($"\n{selection.Value.Count} erased.");
 }
 
 // MOVE: one entity, a base point and a second point; the displacement raises Database.ObjectModified at commit.
