@@ -202,8 +202,8 @@ internal static partial class SpatialDrawingService
         using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
         Database database = document.Database;
         // Runs, segments and openings are sorted ordinally, so the same drawing always yields the
-        // same snapshot order. Segment ids fall back to "<opaque run id>:<index>" when no imported
-        // id is stored.
+        // same snapshot order. A segment with no imported id gets one hashed from its run and end
+        // points, so it cannot take the id an imported segment keeps after the run is renumbered.
         WallRunInfo[] orderedRuns = ReadIndexedWallRuns(database, transaction).OrderBy(run => run.RunId, StringComparer.Ordinal).ToArray();
         var segmentIds = new Dictionary<(string RunId, int Index), string>();
         var segmentInfos = new Dictionary<string, WallSegmentInfo>(StringComparer.Ordinal);
@@ -214,7 +214,7 @@ internal static partial class SpatialDrawingService
             foreach (WallSegmentInfo segment in run.Segments.OrderBy(item => item.SegmentIndex))
             {
                 string? imported = ReadImportedWallId(database, transaction, run, segment);
-                string id = imported ?? $"{runId}:{segment.SegmentIndex}";
+                string id = imported ?? CadOpsSnapshotContract.OpaqueIdentifier($"{runId}:{segment.Start}>{segment.End}", "wall");
                 // This map is keyed by the raw run id and the openings loop below uses the same
                 // key. segmentInfos is keyed by the exported id, which is the id fixture hosts
                 // refer to.

@@ -13,7 +13,8 @@ internal sealed record ProjectHead(string RevisionId, string RevisionLabel, stri
 
 /// <summary>
 /// Projects listed in data/projects.json; every accepted push becomes the project's newest
-/// revision under &lt;state&gt;/projects/&lt;project-id&gt;/revisions/&lt;revision-id&gt;/.
+/// revision under &lt;state&gt;/projects/&lt;project-id&gt;/revisions/&lt;revision-id&gt;/. A project with a
+/// drawing and ops snapshot under data/projects/&lt;project-id&gt;/ starts with them as revision 1.
 /// </summary>
 internal sealed class ProjectStore
 {
@@ -28,6 +29,13 @@ internal sealed class ProjectStore
         if (_projects.FirstOrDefault(project => !Regex.IsMatch(project.ProjectId, "^proj_[a-zA-Z0-9_-]{1,64}$")) is { } unsafeProject)
             throw new InvalidDataException("project id is unsafe: " + unsafeProject.ProjectId);
         _root = Path.Combine(stateRoot, "projects");
+        foreach (var project in _projects)
+        {
+            var seed = Path.Combine(Path.GetDirectoryName(projectsFile)!, "projects", project.ProjectId);
+            if (Head(project.ProjectId) is null && File.Exists(Path.Combine(seed, "drawing.dxf")))
+                Store(project.ProjectId, File.ReadAllBytes(Path.Combine(seed, "drawing.dxf")),
+                    JsonNode.Parse(File.ReadAllBytes(Path.Combine(seed, "ops-snapshot.json")))!.AsObject(), 1, new Dictionary<string, string> { ["message"] = "seed" });
+        }
     }
 
     public IEnumerable<object> List() => _projects.Select(project =>
@@ -71,21 +79,26 @@ internal sealed class ProjectStore
             // A push must start from the newest ops document; an older base means someone else
             // pushed in between and the drawing has to be pulled first.
             if (baseVersion != (head?.OpsDocVersion ?? 0)) return Results.Conflict(new { error = "ops_doc_version_conflict" });
-            var version = baseVersion + 1;
-            var next = new ProjectHead($"cadrev_{Guid.NewGuid():N}", $"r{version}", $"opsrev_{Guid.NewGuid():N}", version, DateTimeOffset.UtcNow);
-            // The stored snapshot is stamped with the revision it now belongs to, so it matches the
-            // headers a pull answers with.
-            snapshot["opsRevisionId"] = next.OpsRevisionId;
-            snapshot["opsDocVersion"] = next.OpsDocVersion;
-            var directory = RevisionDirectory(projectId, next.RevisionId);
-            Directory.CreateDirectory(directory);
-            File.WriteAllBytes(Path.Combine(directory, "drawing.dxf"), drawing);
-            File.WriteAllText(Path.Combine(directory, "ops-snapshot.json"), snapshot.ToJsonString());
-            File.WriteAllText(Path.Combine(directory, "commit.json"), JsonSerializer.Serialize(form.Keys.Where(key => form.Files[key] is null).ToDictionary(key => key, key => form[key].ToString())));
-            File.WriteAllText(HeadPath(projectId) + ".tmp", JsonSerializer.Serialize(next));
-            File.Move(HeadPath(projectId) + ".tmp", HeadPath(projectId), overwrite: true);
+            var next = Store(projectId, drawing, snapshot, baseVersion + 1, form.Keys.Where(key => form.Files[key] is null).ToDictionary(key => key, key => form[key].ToString()));
             return Results.Json(new { commit = new { id = $"cadcommit_{Guid.NewGuid():N}", status = "accepted" }, canonical_revision_id = next.RevisionId });
         }
+    }
+
+    private ProjectHead Store(string projectId, byte[] drawing, JsonObject snapshot, int version, Dictionary<string, string> commit)
+    {
+        var next = new ProjectHead($"cadrev_{Guid.NewGuid():N}", $"r{version}", $"opsrev_{Guid.NewGuid():N}", version, DateTimeOffset.UtcNow);
+        // The stored snapshot is stamped with the revision it now belongs to, so it matches the
+        // headers a pull answers with.
+        snapshot["opsRevisionId"] = next.OpsRevisionId;
+        snapshot["opsDocVersion"] = next.OpsDocVersion;
+        var directory = RevisionDirectory(projectId, next.RevisionId);
+        Directory.CreateDirectory(directory);
+        File.WriteAllBytes(Path.Combine(directory, "drawing.dxf"), drawing);
+        File.WriteAllText(Path.Combine(directory, "ops-snapshot.json"), snapshot.ToJsonString());
+        File.WriteAllText(Path.Combine(directory, "commit.json"), JsonSerializer.Serialize(commit));
+        File.WriteAllText(HeadPath(projectId) + ".tmp", JsonSerializer.Serialize(next));
+        File.Move(HeadPath(projectId) + ".tmp", HeadPath(projectId), overwrite: true);
+        return next;
     }
 
     public IResult Pull(string projectId, HttpResponse response)
