@@ -111,6 +111,9 @@ public sealed class DorvarixCatalogCommands
     private static OperationResult? WithSession(Func<DorvarixCadSession, OperationResult?> job)
     {
         if (DorvarixCadSession.Current is not { } session) return new OperationResult(false, "DORVARIX_CAD_API_BASE_URL 설정이 없어 서비스에 연결할 수 없습니다.");
+        // The service calls are waited for on AutoCAD's Windows Forms thread; their continuations must not be posted to it.
+        var context = SynchronizationContext.Current;
+        SynchronizationContext.SetSynchronizationContext(null);
         try
         {
             return job(session);
@@ -118,6 +121,10 @@ public sealed class DorvarixCatalogCommands
         catch (System.Exception exception) when (exception is HttpRequestException or InvalidOperationException or InvalidDataException or IOException)
         {
             return new OperationResult(false, exception.Message);
+        }
+        finally
+        {
+            SynchronizationContext.SetSynchronizationContext(context);
         }
     }
 
