@@ -96,7 +96,7 @@ public sealed class DorvarixCatalogCommands
     [CommandMethod("DORVARIXNET-PALETTE")]
     public void ShowPalette() => Behind(Capability, (document, session) =>
     {
-        var catalog = Prepared(session, session.Catalog.Count > 0 ? session.Catalog : session.LoadCatalogAsync(CancellationToken.None).GetAwaiter().GetResult());
+        var catalog = Prepared(session, Loaded(session));
         var control = new CatalogPalette();
         control.LoadAssets(catalog);
         control.AssetDropped += (_, result) => document.Editor.WriteMessage($"\n[DORVARIX] {result.Message}\n");
@@ -131,7 +131,7 @@ public sealed class DorvarixCatalogCommands
     /// <summary>The asset is chosen by id among the catalogue entries the command accepts, then prepared.</summary>
     private static void WithAsset(Func<AssetDefinition, bool> accepts, Func<Document, AssetDefinition, OperationResult?> job) => Behind(Capability, (document, session) =>
     {
-        var catalog = (session.Catalog.Count > 0 ? session.Catalog : session.LoadCatalogAsync(CancellationToken.None).GetAwaiter().GetResult()).Where(accepts).ToArray();
+        var catalog = Loaded(session).Where(accepts).ToArray();
         if (catalog.Length == 0) return new OperationResult(false, "이 명령에 쓸 카탈로그 자산이 없습니다.");
         var answer = document.Editor.GetString(new PromptStringOptions($"\n자산 ID [{string.Join("/", catalog.Select(asset => asset.AssetId))}]: ") { AllowSpaces = false });
         if (answer.Status != PromptStatus.OK) return null;
@@ -140,6 +140,10 @@ public sealed class DorvarixCatalogCommands
             ? new OperationResult(false, $"카탈로그에 없는 자산입니다: {answer.StringResult}")
             : job(document, session.PrepareAssetAsync(asset, CancellationToken.None).GetAwaiter().GetResult());
     });
+
+    /// <summary>The catalogue loaded earlier in the session, else loaded now.</summary>
+    private static IReadOnlyList<AssetDefinition> Loaded(DorvarixCadSession session) =>
+        session.Catalog.Count > 0 ? session.Catalog : session.LoadCatalogAsync(CancellationToken.None).GetAwaiter().GetResult();
 
     private static IReadOnlyList<AssetDefinition> Prepared(DorvarixCadSession session, IReadOnlyList<AssetDefinition> catalog) =>
         catalog.Select(asset => session.PrepareAssetAsync(asset, CancellationToken.None).GetAwaiter().GetResult()).ToArray();
