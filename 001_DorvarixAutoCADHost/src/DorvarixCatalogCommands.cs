@@ -39,7 +39,7 @@ public sealed class DorvarixCatalogCommands
     });
 
     [CommandMethod("DORVARIXNET-INSERT")]
-    public void Insert() => WithAsset(_ => true, BlockInsertionService.Insert);
+    public void Insert() => WithAsset(asset => !asset.IsMaterialPattern, BlockInsertionService.Insert);
 
     [CommandMethod("DORVARIXNET-INSERT-MANY")]
     public void InsertMany() => WithAsset(asset => !asset.IsMaterialPattern, (document, asset) =>
