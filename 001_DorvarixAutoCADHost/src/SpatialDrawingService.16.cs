@@ -80,21 +80,8 @@ internal static partial class SpatialDrawingService
         Point3d from,
         Point3d to,
         int side,
-        Point3d dimensionLine)
-    {
-        var dimension = new AlignedDimension(from, to, dimensionLine, "", database.Dimstyle)
-        {
-            Layer = DimensionLayer,
-            XData = OpeningDimensionXData(run.RunId, opening.OpeningId, side),
-            Dimtxt = ToDrawingUnits(database, 220),
-            Dimasz = ToDrawingUnits(database, 160),
-            Dimexo = ToDrawingUnits(database, 50),
-            Dimexe = ToDrawingUnits(database, 100),
-            Dimdec = 0
-        };
-        modelSpace.AppendEntity(dimension);
-        transaction.AddNewlyCreatedDBObject(dimension, true);
-    }
+        Point3d dimensionLine) =>
+        AddDimension(database, transaction, modelSpace, from, to, dimensionLine, OpeningDimensionXData(run.RunId, opening.OpeningId, side));
 
     /// <summary>A drawing point in the snapshot's millimetres.</summary>
     private static CadOpsPoint Point(Database database, Point3d point) => new(

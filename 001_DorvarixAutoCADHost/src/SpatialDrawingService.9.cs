@@ -678,23 +678,36 @@ internal static partial class SpatialDrawingService
                 (start.X + end.X) / 2,
                 (start.Y + end.Y) / 2,
                 start.Z) + direction * offset;
-            var dimension = new AlignedDimension(
-                start,
-                end,
-                dimensionPoint,
-                "",
-                database.Dimstyle)
-            {
-                Layer = DimensionLayer,
-                XData = WallDimensionXData(run.RunId, index),
-                Dimtxt = ToDrawingUnits(database, 220),
-                Dimasz = ToDrawingUnits(database, 160),
-                Dimexo = ToDrawingUnits(database, 50),
-                Dimexe = ToDrawingUnits(database, 100),
-                Dimdec = 0
-            };
-            modelSpace.AppendEntity(dimension);
-            transaction.AddNewlyCreatedDBObject(dimension, true);
+            AddDimension(database, transaction, modelSpace, start, end, dimensionPoint, WallDimensionXData(run.RunId, index));
         }
+    }
+
+    /// <summary>An aligned dimension on the dimension layer, sized in millimetres, tagged with its XData.</summary>
+    private static void AddDimension(
+        Database database,
+        Transaction transaction,
+        BlockTableRecord modelSpace,
+        DrawingPoint3d start,
+        DrawingPoint3d end,
+        DrawingPoint3d dimensionPoint,
+        ResultBuffer xdata)
+    {
+        var dimension = new AlignedDimension(
+            start,
+            end,
+            dimensionPoint,
+            "",
+            database.Dimstyle)
+        {
+            Layer = DimensionLayer,
+            XData = xdata,
+            Dimtxt = ToDrawingUnits(database, 220),
+            Dimasz = ToDrawingUnits(database, 160),
+            Dimexo = ToDrawingUnits(database, 50),
+            Dimexe = ToDrawingUnits(database, 100),
+            Dimdec = 0
+        };
+        modelSpace.AppendEntity(dimension);
+        transaction.AddNewlyCreatedDBObject(dimension, true);
     }
 }
