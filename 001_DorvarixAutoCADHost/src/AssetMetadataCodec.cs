@@ -44,20 +44,20 @@ internal static class AssetMetadataCodec
         metadata = null;
         error = null;
         var values = buffer?.AsArray();
+        var first = values?.ElementAtOrDefault(1).Value?.ToString();
+        // Legacy buffers carry key=value strings from position 1 onward instead of a schema tag,
+        // so a leading asset_id= entry selects the legacy reader, which needs no fixed length.
+        if (first?.StartsWith("asset_id=", StringComparison.Ordinal) == true)
+        {
+            return TryDecodeLegacy(values!, out metadata, out error);
+        }
+
         // Fewer than seven values cannot hold the app name plus the six positional fields, so the
         // buffer is rejected before any index is read.
         if (values is null || values.Length < 7)
         {
             error = "metadata_missing_or_truncated";
             return false;
-        }
-
-        var first = values.ElementAtOrDefault(1).Value?.ToString();
-        // Legacy buffers carry key=value strings from position 1 onward instead of a schema tag,
-        // so a leading asset_id= entry selects the legacy reader.
-        if (first?.StartsWith("asset_id=", StringComparison.Ordinal) == true)
-        {
-            return TryDecodeLegacy(values, out metadata, out error);
         }
 
         if (first != CurrentSchema)

@@ -58,10 +58,11 @@ internal static class BlockEditService
                     return new OperationResult(false, "블록 수정을 취소했습니다.");
                 }
 
-                // When the prompt returns None, the current X scale is kept. Writing a uniform
-                // Scale3d from it still replaces any differing Y and Z factors.
-                double scaled = scale.Status == PromptStatus.OK ? scale.Value : reference.ScaleFactors.X;
-                reference.ScaleFactors = new Scale3d(scaled);
+                // When the prompt returns None, or the default (the current X scale), the scale
+                // factors are kept as they are, differing Y and Z factors included.
+                reference.ScaleFactors = scale.Status == PromptStatus.OK && scale.Value != reference.ScaleFactors.X
+                    ? new Scale3d(scale.Value)
+                    : reference.ScaleFactors;
                 reference.Rotation = angle.Status == PromptStatus.OK ? angle.Value : reference.Rotation;
                 transaction.Commit();
                 return new OperationResult(true, "블록 축척과 회전을 수정했습니다. DORVARIX 메타데이터는 유지됩니다.");
@@ -191,6 +192,9 @@ internal static class BlockEditService
                 };
                 owner.AppendEntity(clean);
                 transaction.AddNewlyCreatedDBObject(clean, true);
+                // Attribute references are copied onto the replacement, so their values outlive the
+                // original.
+                CopyAttributes(reference, clean, transaction);
                 // The source block definition is left in place, so other references to the catalog
                 // block keep receiving updates.
                 reference.Erase();
@@ -364,6 +368,7 @@ internal static class BlockEditService
                 };
                 owner.AppendEntity(clean);
                 transaction.AddNewlyCreatedDBObject(clean, true);
+                CopyAttributes(reference, clean, transaction);
                 reference.Erase();
                 transaction.Commit();
                 return new OperationResult(true, "headless make unique complete");
@@ -408,6 +413,19 @@ internal static class BlockEditService
             {
                 transaction.Abort();
                 return new OperationResult(false, error.Message);
+            }
+        }
+    }
+
+    private static void CopyAttributes(BlockReference source, BlockReference target, Transaction transaction)
+    {
+        foreach (ObjectId id in source.AttributeCollection)
+        {
+            if (transaction.GetObject(id, OpenMode.ForRead) is AttributeReference attribute
+                && attribute.Clone() is AttributeReference copy)
+            {
+                target.AttributeCollection.AppendAttribute(copy);
+                transaction.AddNewlyCreatedDBObject(copy, true);
             }
         }
     }

@@ -23,9 +23,9 @@ internal static class DeliveryExportService
             return new DeliveryExportResult(false, "내보낼 폴더를 확인하지 못했습니다.", fullPath, 0, -1, 0);
         }
 
-        Directory.CreateDirectory(directory);
         try
         {
+            Directory.CreateDirectory(directory);
             // The document is locked because this runs outside a document command context and
             // reads its database.
             using var lockDocument = document.LockDocument();
@@ -128,16 +128,35 @@ internal static class DeliveryExportService
 
                 foreach (DBObject raw in children)
                 {
-                    if (raw is Entity entity)
+                    // A non-constant attribute definition would show its tag; the reference's own
+                    // value is kept as text below instead.
+                    if (raw is Entity entity and not AttributeDefinition { Constant: false })
                     {
                         modelSpace.AppendEntity(entity);
                         transaction.AddNewlyCreatedDBObject(entity, true);
                     }
                     else
                     {
-                        // Only entities can be appended to model space; other exploded objects are
-                        // disposed so they are not leaked.
+                        // Only entities can be appended to model space; other exploded objects, and
+                        // the skipped attribute definitions, are disposed so they are not leaked.
                         raw.Dispose();
+                    }
+                }
+
+                foreach (ObjectId attributeId in reference.AttributeCollection)
+                {
+                    if (transaction.GetObject(attributeId, OpenMode.ForRead) is AttributeReference { Invisible: false } attribute)
+                    {
+                        var text = new DBText
+                        {
+                            Position = attribute.Position,
+                            Height = attribute.Height,
+                            Rotation = attribute.Rotation,
+                            TextString = attribute.TextString,
+                            LayerId = attribute.LayerId
+                        };
+                        modelSpace.AppendEntity(text);
+                        transaction.AddNewlyCreatedDBObject(text, true);
                     }
                 }
 

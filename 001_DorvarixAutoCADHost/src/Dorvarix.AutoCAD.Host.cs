@@ -546,8 +546,8 @@ internal static partial class SpatialDrawingService
         new TypedValue(1071, opening.SegmentIndex),
         new TypedValue(1040, opening.Distance),
         new TypedValue(1040, opening.Width),
-        new TypedValue(1070, opening.SwingSide),
-        new TypedValue(1070, opening.HingeAtStart ? 1 : 0),
+        new TypedValue(1070, (short)opening.SwingSide),
+        new TypedValue(1070, (short)(opening.HingeAtStart ? 1 : 0)),
         new TypedValue(1000, opening.AssetId),
         new TypedValue(1040, opening.SourceAxisRotation));
 
@@ -555,5 +555,5 @@ internal static partial class SpatialDrawingService
         new TypedValue(1001, RegAppName),
         new TypedValue(1000, "wall-dimension"),
         new TypedValue(1000, runId),
-        new TypedValue(1070, segmentIndex));
+        new TypedValue(1070, (short)segmentIndex));
 }

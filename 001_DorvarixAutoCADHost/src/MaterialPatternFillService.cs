@@ -173,11 +173,12 @@ internal static class MaterialPatternFillService
 
         // Ids are recorded in creation order so a failure can erase them in reverse.
         var createdIds = new List<ObjectId>();
+        LayerTableRecord? boundaryLayer = null;
         try
         {
             EnsureRegApp(database, transaction);
             EnsureLayer(database, transaction, MaterialLayer, 8, plottable: true, hidden: false);
-            LayerTableRecord boundaryLayer = EnsureLayer(
+            boundaryLayer = EnsureLayer(
                 database,
                 transaction,
                 BoundaryLayer,
@@ -210,10 +211,12 @@ internal static class MaterialPatternFillService
             {
                 hatch.RemoveLoopAt(index);
             }
-            // The scale is applied after the loops are cleared and before the new loops are added.
+            // The scale is applied after the loops are cleared and before the new loops are added;
+            // setting the pattern again makes it take effect.
             if (patternScale is { } patternScaleValue)
             {
                 hatch.PatternScale = patternScaleValue;
+                hatch.SetHatchPattern(hatch.PatternType, hatch.PatternName);
             }
             hatch.Associative = true;
             hatch.AppendLoop(
@@ -239,6 +242,12 @@ internal static class MaterialPatternFillService
         catch (System.Exception exception)
         {
             EraseCreatedEntities(createdIds, transaction);
+            // The caller may still commit, so the boundary layer that EnsureLayer switched on is
+            // switched off again.
+            if (boundaryLayer is not null)
+            {
+                boundaryLayer.IsOff = true;
+            }
             return new MaterialPatternFillResult(
                 false,
                 asset.DisplayName + " 재료 영역을 복원하지 못했습니다 · " + exception.Message,

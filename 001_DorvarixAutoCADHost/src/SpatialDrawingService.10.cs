@@ -184,7 +184,7 @@ internal static partial class SpatialDrawingService
         {
             new((int)DxfCode.Text, "dorvarix.spatial.imported-wall-ids.v1"),
             new((int)DxfCode.Text, run.RunId),
-            new((int)DxfCode.Int32, stableIds.Count),
+            new((int)DxfCode.Int32, stableIds.Keys.Count(key => key >= 0 && key < run.Segments.Count)),
         };
         foreach (var item in stableIds.OrderBy(item => item.Key))
         {

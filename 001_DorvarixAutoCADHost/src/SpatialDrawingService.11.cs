@@ -24,7 +24,7 @@ internal static partial class SpatialDrawingService
             new TypedValue(1000, "opening-offset-dimension"),
             new TypedValue(1000, runId),
             new TypedValue(1000, openingId),
-            new TypedValue(1070, side));
+            new TypedValue(1070, (short)side));
     }
 
     private static bool TryReadWallDimension(Entity entity, out string runId, out int segmentIndex)

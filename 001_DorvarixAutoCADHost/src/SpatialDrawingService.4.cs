@@ -260,6 +260,7 @@ internal static partial class SpatialDrawingService
                     && CountOpeningDimensions(document.Database, transaction, opening.RunId, opening.OpeningId) == 2;
             }
             BlockInsertionService.EraseTracked(document, inserted.ObjectId);
+            RemoveOpening(document, opening);
             return verified;
         }
         catch

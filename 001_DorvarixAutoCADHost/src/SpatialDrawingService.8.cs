@@ -497,6 +497,8 @@ internal static partial class SpatialDrawingService
                 outerRegions[0] is not Region outerRegion ||
                 innerRegions[0] is not Region innerRegion)
             {
+                foreach (DBObject created in outerRegions) created.Dispose();
+                foreach (DBObject created in innerRegions) created.Dispose();
                 return false;
             }
 

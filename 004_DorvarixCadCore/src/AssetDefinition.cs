@@ -195,9 +195,9 @@ public sealed record AssetDefinition(
         get
         {
             // An explicit source keyword always wins over the DynamicBlock flag. Any other text,
-            // including "auto", defers to the flag, and a null flag leaves the kind as "auto", so
-            // neither RequiresNativeDynamicSource nor ForbidsNativeDynamicSource is true.
-            return SourceKind!.Trim().ToLowerInvariant() switch
+            // including "auto" or none, defers to the flag, and a null flag leaves the kind as
+            // "auto", so neither RequiresNativeDynamicSource nor ForbidsNativeDynamicSource is true.
+            return (SourceKind ?? "").Trim().ToLowerInvariant() switch
             {
                 "dynamic_block_reference" or "dynamic-block-reference" or "dynamic_block" or "dynamic" => "dynamic_block_reference",
                 "modelspace_geometry" or "model-space-geometry" or "static" => "modelspace_geometry",

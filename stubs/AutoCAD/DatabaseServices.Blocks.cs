@@ -149,6 +149,15 @@ public sealed class BlockReference : Entity
 
     internal List<ObjectId> AttributeIds => attributes;
 
+    internal ObjectId AppendAttribute(AttributeReference attribute)
+    {
+        if (Database is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
+        Touch();
+        var id = Database.Add(attribute, ObjectId, OpenedIn);
+        attributes.Add(id);
+        return id;
+    }
+
     internal object? DynamicValue(string name, object? fallback) => dynamicValues.TryGetValue(name, out var value) ? value : fallback;
 
     internal void SetDynamicValue(string name, object? value)
@@ -253,6 +262,8 @@ public sealed class AttributeCollection : IEnumerable<ObjectId>
     private readonly BlockReference owner;
 
     internal AttributeCollection(BlockReference owner) => this.owner = owner;
+
+    public ObjectId AppendAttribute(AttributeReference attributeToAdd) => owner.AppendAttribute(attributeToAdd);
 
     public IEnumerator<ObjectId> GetEnumerator() => owner.AttributeIds.Where(id => id.IsLive).ToList().GetEnumerator();
 

@@ -14,6 +14,8 @@ public enum BooleanOperationType { BoolUnite = 0, BoolSubtract = 2 }
 [Flags]
 public enum HatchLoopTypes { Default = 0, External = 1 }
 
+public enum HatchPatternType { UserDefined = 0, PreDefined = 1, CustomDefined = 2 }
+
 public abstract class Entity : DBObject
 {
     private string layer = "0";
@@ -348,7 +350,9 @@ public sealed class Hatch : Entity
 
     public double PatternScale { get; set; } = 1;
 
-    internal string PatternName { get; set; } = "SOLID";
+    public string PatternName { get; private set; } = "SOLID";
+
+    public HatchPatternType PatternType { get; private set; } = HatchPatternType.PreDefined;
 
     internal double Elevation { get; set; }
 
@@ -377,6 +381,13 @@ public sealed class Hatch : Entity
 
     public void EvaluateHatch(bool underEstimateNumLines) { }
 
+    public void SetHatchPattern(HatchPatternType patternType, string patternName)
+    {
+        Touch();
+        PatternType = patternType;
+        PatternName = patternName;
+    }
+
     /// <summary>The boundary objects of an associative hatch.</summary>
     public ObjectIdCollection GetAssociatedObjectIds() =>
         new(Associative ? loops.SelectMany(l => l.Ids).Where(id => !id.IsNull).Distinct().ToArray() : Array.Empty<ObjectId>());
@@ -402,6 +413,7 @@ public sealed class Hatch : Entity
         o["associative"] = Associative;
         o["patternScale"] = PatternScale;
         o["pattern"] = PatternName;
+        o["patternType"] = (int)PatternType;
         o["elevation"] = Elevation;
         o["loops"] = new JsonArray(loops.Select(l => (JsonNode?)new JsonObject
         {
@@ -417,6 +429,7 @@ public sealed class Hatch : Entity
         Associative = (bool?)o["associative"] ?? false;
         PatternScale = (double?)o["patternScale"] ?? 1;
         PatternName = (string?)o["pattern"] ?? "SOLID";
+        PatternType = (HatchPatternType?)(int?)o["patternType"] ?? HatchPatternType.PreDefined;
         Elevation = (double?)o["elevation"] ?? 0;
         loops = o["loops"]!.AsArray().Select(n => n!.AsObject()).Select(l => (
             (HatchLoopTypes)(int)l["type"]!,
@@ -528,13 +541,13 @@ public sealed class AlignedDimension : Dimension
 
 public class DBText : Entity
 {
-    internal Point3d Position { get; set; }
+    public Point3d Position { get; set; }
 
     public string TextString { get; set; } = "";
 
-    internal double Height { get; set; } = 2.5;
+    public double Height { get; set; } = 2.5;
 
-    internal double Rotation { get; set; }
+    public double Rotation { get; set; }
 
     private protected override void Transform(Matrix3d transform)
     {
@@ -577,19 +590,47 @@ public sealed class AttributeReference : DBText
 {
     public string Tag { get; set; } = "";
 
+    public bool Invisible { get; set; }
+
     internal override void Write(JsonObject o)
     {
         base.Write(o);
         o["tag"] = Tag;
+        if (Invisible) o["invisible"] = true;
     }
 
     internal override void Read(JsonObject o, Store.Reader r)
     {
         base.Read(o, r);
         Tag = (string?)o["tag"] ?? "";
+        Invisible = (bool?)o["invisible"] ?? false;
     }
 
     private protected override string RxDxfName => "ATTRIB";
+}
+
+/// <summary>An attribute's tag in a block definition; a reference's own values are its AttributeReferences.</summary>
+public sealed class AttributeDefinition : DBText
+{
+    public string Tag { get; set; } = "";
+
+    public bool Constant { get; set; }
+
+    internal override void Write(JsonObject o)
+    {
+        base.Write(o);
+        o["tag"] = Tag;
+        if (Constant) o["constant"] = true;
+    }
+
+    internal override void Read(JsonObject o, Store.Reader r)
+    {
+        base.Read(o, r);
+        Tag = (string?)o["tag"] ?? "";
+        Constant = (bool?)o["constant"] ?? false;
+    }
+
+    private protected override string RxDxfName => "ATTDEF";
 }
 
 /// <summary>Plane geometry shared by regions, hatches and boundary tracing (Clipper2 for booleans).</summary>

@@ -27,6 +27,7 @@ internal static class Store
         ["BlockReference"] = () => new BlockReference(),
         ["DBText"] = () => new DBText(),
         ["AttributeReference"] = () => new AttributeReference(),
+        ["AttributeDefinition"] = () => new AttributeDefinition(),
     };
 
     internal static string TypeName(DBObject obj) => obj.GetType().Name;

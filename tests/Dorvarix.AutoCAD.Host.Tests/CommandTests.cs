@@ -43,6 +43,20 @@ public class CommandTests
 
     private static string Handle(DBObject entity) => "#" + entity.Handle.Value.ToString("X");
 
+    /// <summary>Gives the block's definition a tag and the reference a value for it, as a title block has.</summary>
+    private static void AddAttribute(Document document, BlockReference block, string tag, string value)
+    {
+        using var transaction = document.Database.TransactionManager.StartTransaction();
+        var definition = (BlockTableRecord)transaction.GetObject(block.BlockTableRecord, OpenMode.ForWrite);
+        var tagText = new AttributeDefinition { Tag = tag, TextString = "?" };
+        definition.AppendEntity(tagText);
+        transaction.AddNewlyCreatedDBObject(tagText, true);
+        var attribute = new AttributeReference { Tag = tag, TextString = value, Position = block.Position };
+        ((BlockReference)transaction.GetObject(block.ObjectId, OpenMode.ForWrite)).AttributeCollection.AppendAttribute(attribute);
+        transaction.AddNewlyCreatedDBObject(attribute, true);
+        transaction.Commit();
+    }
+
     [Fact]
     public void ConsoleSessionDrawsErasesChecksAndSaves()
     {
@@ -69,6 +83,11 @@ public class CommandTests
         Assert.Contains("알 수 없는 벽체 템플릿입니다: hexagon", Run(document, "DORVARIXNET-WALL-TEMPLATE", "hexagon"));
         Assert.Contains("편집 가능한 벽체로 생성했습니다", Run(document, "DORVARIXNET-WALL-TEMPLATE", "u-top", "", "", "", "0,0"));
         Assert.Equal(8, SpatialDrawingService.CaptureIndexedWallGraphSignatures(document.Database).Values.Single().Split('|').Length);
+
+        // An L whose bottom-left corner is cut away: six walls, none running back over another.
+        var other = WallTests.NewDrawing();
+        Run(other, "DORVARIXNET-WALL-TEMPLATE", "l-bottom-right", "10000", "8000", "", "0,0");
+        Assert.Equal(6, SpatialDrawingService.CaptureIndexedWallGraphSignatures(other.Database).Values.Single().Split('|').Length);
     }
 
     [Fact]
@@ -80,10 +99,12 @@ public class CommandTests
         var dimension = WallTests.ModelSpaceEntities(document).OfType<AlignedDimension>().Single();
         Assert.Contains("선택 치수에 맞춰 벽체를 이동했습니다.", Run(document, "DORVARIXNET-ADJUST-WALL-DIMENSION", Handle(dimension), "5000"));
         Assert.Equal(["150#0,0,0>5000,0,0"], SpatialDrawingService.CaptureIndexedWallGraphSignatures(document.Database).Values);
+        Assert.IsType<short>(dimension.XData!.AsArray()[3].Value);
 
         Run(document, "DORVARIXNET-DOOR", "2500,70", "2000,100", "");
         var clearance = WallTests.ModelSpaceEntities(document).OfType<AlignedDimension>()
             .First(item => item.XData!.AsArray()[1].Value as string == "opening-offset-dimension");
+        Assert.IsType<short>(clearance.XData!.AsArray()[4].Value);
         Assert.Contains("함께 이동했습니다.", Run(document, "DORVARIXNET-ADJUST-OPENING-DIMENSION", Handle(clearance), "1000"));
     }
 
@@ -98,8 +119,22 @@ public class CommandTests
 
         Assert.Contains("블록 축척과 회전을 수정했습니다.", Run(document, "DORVARIXNET-BLOCK-EDIT", Handle(Block(0)), "2", "90"));
         Assert.Equal((2d, Math.PI / 2), (Block(0).ScaleFactors.X, Block(0).Rotation));
+        // Enter keeps the scale as it is, a stretched one too.
+        Block(0).ScaleFactors = new Scale3d(2, 3, 1);
+        Run(document, "DORVARIXNET-BLOCK-EDIT", Handle(Block(0)), "", "");
+        Assert.Equal(new Scale3d(2, 3, 1), Block(0).ScaleFactors);
+
+        // A block tagged the older key=value way, with a typed-in attribute, keeps both.
+        Block(1).XData = new ResultBuffer(
+            new TypedValue(1001, "DORVARIX"), new TypedValue(1000, "asset_id=desk-1200"), new TypedValue(1000, "asset_version=1.0.0"),
+            new TypedValue(1000, "category=업무"), new TypedValue(1000, "width_mm=1200"), new TypedValue(1000, "depth_mm=600"));
+        AddAttribute(document, Block(1), "OWNER", "김민준");
         Assert.Contains("고유 블록으로 분리했습니다.", Run(document, "DORVARIXNET-BLOCK-MAKE-UNIQUE", Handle(Block(1))));
         Assert.NotEqual(Block(0).BlockTableRecord, Block(1).BlockTableRecord);
+        Assert.True(AssetMetadataCodec.TryDecode(Block(1).XData, out var metadata, out _));
+        Assert.Equal(("desk-1200", true), (metadata!.AssetId, metadata.Detached));
+        using (var read = document.Database.TransactionManager.StartOpenCloseTransaction())
+            Assert.Equal("김민준", ((AttributeReference)read.GetObject(Block(1).AttributeCollection.Single(), OpenMode.ForRead)).TextString);
         Assert.Contains("일반 AutoCAD 객체로 분해했습니다.", Run(document, "DORVARIXNET-BLOCK-EXPLODE", Handle(Block(1))));
         Assert.Single(WallTests.ModelSpaceEntities(document).OfType<BlockReference>());
         Assert.Contains("DORVARIX 관리 블록을 선택하지 않았습니다.", Run(document, "DORVARIXNET-BLOCK-EDIT", ""));
@@ -110,8 +145,16 @@ public class CommandTests
     {
         var document = WallTests.NewDrawing();
         BlockInsertionService.InsertAt(document, CadTestAssetCatalog.Seed[0], new Point3d(1000, 1000, 0), 0);
+        AddAttribute(document, WallTests.ModelSpaceEntities(document).OfType<BlockReference>().Single(), "OWNER", "김민준");
         var path = Path.Combine(Path.GetTempPath(), $"dorvarix-delivery-{Guid.NewGuid():N}.dxf");
         Assert.Contains("DORVARIX_DELIVERY_EXPORT:ok:exploded=1:remaining=0", Run(document, "DORVARIXNET-EXPORT-DELIVERY", path));
+        // The delivered copy shows the typed-in value, not the definition's tag.
+        using var delivered = new Database(false, true);
+        delivered.DxfIn(path, Path.ChangeExtension(path, ".log"));
+        using var read = delivered.TransactionManager.StartOpenCloseTransaction();
+        var texts = ((BlockTableRecord)read.GetObject(((BlockTable)read.GetObject(delivered.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForRead))
+            .Cast<ObjectId>().Select(id => read.GetObject(id, OpenMode.ForRead)).OfType<DBText>().ToArray();
+        Assert.Equal("김민준", Assert.Single(texts).TextString);
         Assert.Contains("외부 전달본은 DWG 또는 DXF만 지원합니다.", Run(document, "DORVARIXNET-EXPORT-DELIVERY", "delivery.txt"));
         File.Delete(path);
     }
