@@ -38,9 +38,7 @@ public sealed class BlockTableRecord : SymbolTableRecord, IEnumerable<ObjectId>
 
     public ObjectId AppendEntity(Entity entity)
     {
-        if (Database is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-        Touch();
-        var id = Database.Add(entity, ObjectId, OpenedIn);
+        var id = AddOwned(entity);
         entities.Add(id);
         return id;
     }
@@ -151,9 +149,7 @@ public sealed class BlockReference : Entity
 
     internal ObjectId AppendAttribute(AttributeReference attribute)
     {
-        if (Database is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
-        Touch();
-        var id = Database.Add(attribute, ObjectId, OpenedIn);
+        var id = AddOwned(attribute);
         attributes.Add(id);
         return id;
     }

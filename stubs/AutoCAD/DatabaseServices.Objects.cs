@@ -123,9 +123,15 @@ public abstract class DBObject : RXObject
     public void CreateExtensionDictionary()
     {
         if (!ExtensionDictionary.IsNull) return;
+        ExtensionDictionary = AddOwned(new DBDictionary());
+    }
+
+    /// <summary>Makes obj resident in this object's database, owned by this object (which is touched first).</summary>
+    internal ObjectId AddOwned(DBObject obj)
+    {
         if (Database is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
         Touch();
-        ExtensionDictionary = Database.Add(new DBDictionary(), ObjectId, OpenedIn);
+        return Database.Add(obj, ObjectId, OpenedIn);
     }
 
     private static bool SameApp(List<TypedValue> group, string name) =>
@@ -312,8 +318,7 @@ public abstract class SymbolTable : DBObject, IEnumerable<ObjectId>
     {
         if (Database is null) throw new Runtime.Exception(ErrorStatus.NotInDatabase);
         if (Has(record.Name)) throw new Runtime.Exception(ErrorStatus.DuplicateKey, record.Name);
-        Touch();
-        var id = Database.Add(record, ObjectId, OpenedIn);
+        var id = AddOwned(record);
         records.Add(id);
         return id;
     }
