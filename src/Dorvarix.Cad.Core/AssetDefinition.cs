@@ -232,10 +232,10 @@ public sealed record AssetDefinition(
     public string PreviewGlyph =>
         AssetId switch
         {
-            "table-4p-1200" or "clearance-1500" => "○", // ○
-            "retail-shelf-900" => "▤",   // ▤
-            "service-counter-1200" => "▰", // ▰
-            "bench-1200" => "▬",   // ▬
-            _ => "▭"   // ▭
+            "table-4p-1200" or "clearance-1500" => "○",
+            "retail-shelf-900" => "▤",
+            "service-counter-1200" => "▰",
+            "bench-1200" => "▬",
+            _ => "▭"
         };
 }
