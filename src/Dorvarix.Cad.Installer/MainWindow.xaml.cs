@@ -222,13 +222,13 @@ public partial class MainWindow : Window
             RepeatBehavior = RepeatBehavior.Forever,
             AutoReverse = true,
         };
-        ProgressTransform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, _progressAnimation);
+        ProgressTransform.BeginAnimation(TranslateTransform.XProperty, _progressAnimation);
     }
 
     private void StopProgressAnimation(bool completed)
     {
         // Passing null removes the animation, so the local X value below takes effect again.
-        ProgressTransform.BeginAnimation(System.Windows.Media.TranslateTransform.XProperty, null);
+        ProgressTransform.BeginAnimation(TranslateTransform.XProperty, null);
         ProgressTransform.X = 0;
         // On success the bar fills the whole 390-wide track. On failure it is emptied.
         ProgressFill.Width = completed ? 390 : 0;
