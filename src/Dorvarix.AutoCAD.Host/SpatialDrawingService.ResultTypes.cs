@@ -14,9 +14,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using IGePoint3d = Autodesk.AutoCAD.Geometry.Point3d;
-using IGePoint3dCollection = global::Autodesk.AutoCAD.Geometry.Point3dCollection;
-using IGeVector3d = Autodesk.AutoCAD.Geometry.Vector3d;
 
 namespace Dorvarix.AutoCAD.Host;
 
@@ -96,14 +93,14 @@ internal static partial class SpatialDrawingService
 	/// Record equality compares the Left and Right array references, not their points, so two paths
 	/// with identical points built in separate arrays are unequal.
 	/// </summary>
-	private readonly record struct OffsetPath(IGePoint3d[] Left, IGePoint3d[] Right)
+	private readonly record struct OffsetPath(Point3d[] Left, Point3d[] Right)
 	{
 		/// <summary>
 		/// The array is stored as given, so later writes to it by the caller show through this
 		/// value.
 		/// </summary>
-		public IGePoint3d[] Left { get; init; } = Left;
-		public IGePoint3d[] Right { get; init; } = Right;
+		public Point3d[] Left { get; init; } = Left;
+		public Point3d[] Right { get; init; } = Right;
 	}
 
 	/// <summary>
@@ -111,23 +108,23 @@ internal static partial class SpatialDrawingService
 	/// candidate cursor position; equality compares all six points by value.
 	/// </summary>
 	private readonly record struct PreviewTail(
-		IGePoint3d PreviousLeft,
-		IGePoint3d PreviousRight,
-		IGePoint3d JointLeft,
-		IGePoint3d JointRight,
-		IGePoint3d CandidateLeft,
-		IGePoint3d CandidateRight)
+		Point3d PreviousLeft,
+		Point3d PreviousRight,
+		Point3d JointLeft,
+		Point3d JointRight,
+		Point3d CandidateLeft,
+		Point3d CandidateRight)
 	{
-		public IGePoint3d PreviousLeft { get; init; } = PreviousLeft;
+		public Point3d PreviousLeft { get; init; } = PreviousLeft;
 
-		public IGePoint3d PreviousRight { get; init; } = PreviousRight;
+		public Point3d PreviousRight { get; init; } = PreviousRight;
 
-		public IGePoint3d JointLeft { get; init; } = JointLeft;
+		public Point3d JointLeft { get; init; } = JointLeft;
 
-		public IGePoint3d JointRight { get; init; } = JointRight;
+		public Point3d JointRight { get; init; } = JointRight;
 
-		public IGePoint3d CandidateLeft { get; init; } = CandidateLeft;
+		public Point3d CandidateLeft { get; init; } = CandidateLeft;
 
-		public IGePoint3d CandidateRight { get; init; } = CandidateRight;
+		public Point3d CandidateRight { get; init; } = CandidateRight;
 	}
 }

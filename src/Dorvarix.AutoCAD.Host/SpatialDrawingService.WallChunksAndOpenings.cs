@@ -8,11 +8,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text.Json.Nodes;
-using DrawingEntity = Autodesk.AutoCAD.DatabaseServices.Entity;
-using DrawingObject = Autodesk.AutoCAD.DatabaseServices.DBObject;
-using DrawingPoint2d = Autodesk.AutoCAD.Geometry.Point2d;
-using DrawingPoint3d = Autodesk.AutoCAD.Geometry.Point3d;
-using DrawingVector3d = Autodesk.AutoCAD.Geometry.Vector3d;
 
 namespace Dorvarix.AutoCAD.Host;
 
@@ -145,9 +140,9 @@ internal static partial class SpatialDrawingService
         WallPosition end,
         bool wrapped)
     {
-        IReadOnlyList<DrawingPoint3d> SidePoints(int side)
+        IReadOnlyList<Point3d> SidePoints(int side)
         {
-            var points = new List<DrawingPoint3d> { PointAt(start, side) };
+            var points = new List<Point3d> { PointAt(start, side) };
             if (!wrapped)
             {
                 for (var index = start.SegmentIndex + 1;
@@ -188,7 +183,7 @@ internal static partial class SpatialDrawingService
 
         // Positions within Epsilon of a segment end snap to the mitered offset corner, not the
         // square-cut normal point, so chunk outlines meet the neighbouring wall joints exactly.
-        DrawingPoint3d PointAt(WallPosition position, int side)
+        Point3d PointAt(WallPosition position, int side)
         {
             var segment = run.Segments[position.SegmentIndex];
             if (position.Distance <= Epsilon)
@@ -223,7 +218,7 @@ internal static partial class SpatialDrawingService
         {
             polyline.AddVertexAt(
                 index,
-                new DrawingPoint2d(corners[index].X, corners[index].Y),
+                new Point2d(corners[index].X, corners[index].Y),
                 0,
                 0,
                 0);
@@ -252,7 +247,7 @@ internal static partial class SpatialDrawingService
         var end = center + axis * halfWidth;
         var layer = opening.Kind == OpeningKind.Door ? DoorLayer : WindowLayer;
 
-        void AppendCarrier(DrawingEntity entity)
+        void AppendCarrier(Entity entity)
         {
             entity.Layer = layer;
             entity.XData = OpeningXData(opening);
@@ -284,7 +279,7 @@ internal static partial class SpatialDrawingService
         {
             // Only door and window carriers that belong to this run are erased. Other runs'
             // carriers and all other entities are left untouched.
-            if (transaction.GetObject(id, OpenMode.ForRead) is not DrawingEntity entity
+            if (transaction.GetObject(id, OpenMode.ForRead) is not Entity entity
                 || !TryReadSpatialHeader(entity, out var type, out _, out var runId)
                 || (
                     !string.Equals(type, "door", StringComparison.Ordinal)
@@ -622,7 +617,7 @@ internal static partial class SpatialDrawingService
         // calling this again replaces them instead of stacking copies.
         foreach (var id in modelSpace.Cast<ObjectId>().ToArray())
         {
-            if (transaction.GetObject(id, OpenMode.ForRead) is not DrawingEntity entity
+            if (transaction.GetObject(id, OpenMode.ForRead) is not Entity entity
                 || !TryReadWallDimension(entity, out var runId, out _)
                 || !string.Equals(runId, run.RunId, StringComparison.Ordinal))
             {
@@ -637,9 +632,9 @@ internal static partial class SpatialDrawingService
         var offset = ToDrawingUnits(database, 350);
         for (var index = 0; index < run.Segments.Count; index += 1)
         {
-            DrawingPoint3d start;
-            DrawingPoint3d end;
-            DrawingVector3d direction;
+            Point3d start;
+            Point3d end;
+            Vector3d direction;
             if (run.IsGraph)
             {
                 direction = Perpendicular(run.Segments[index].Tangent);
@@ -674,7 +669,7 @@ internal static partial class SpatialDrawingService
             {
                 continue;
             }
-            var dimensionPoint = new DrawingPoint3d(
+            var dimensionPoint = new Point3d(
                 (start.X + end.X) / 2,
                 (start.Y + end.Y) / 2,
                 start.Z) + direction * offset;
@@ -687,9 +682,9 @@ internal static partial class SpatialDrawingService
         Database database,
         Transaction transaction,
         BlockTableRecord modelSpace,
-        DrawingPoint3d start,
-        DrawingPoint3d end,
-        DrawingPoint3d dimensionPoint,
+        Point3d start,
+        Point3d end,
+        Point3d dimensionPoint,
         ResultBuffer xdata)
     {
         var dimension = new AlignedDimension(
