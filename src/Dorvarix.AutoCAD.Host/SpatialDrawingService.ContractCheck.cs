@@ -57,7 +57,7 @@ internal static partial class SpatialDrawingService
             && finalRun.Openings.Count == 2
             && finalRun.Openings.Select(item => item.SegmentIndex).Order().SequenceEqual([1, 3]);
 
-        var mergeSurvivorRun = WallRunInfo.FromVertices(
+        var closedLoopRun = WallRunInfo.FromVertices(
             Guid.NewGuid().ToString("N"),
             [new Point3d(25000, 20000, 0), new Point3d(31000, 20000, 0), new Point3d(31000, 25000, 0), new Point3d(25000, 25000, 0), new Point3d(25000, 20000, 0)],
             150);
@@ -65,13 +65,13 @@ internal static partial class SpatialDrawingService
         using (var transaction = document.Database.TransactionManager.StartTransaction())
         {
             EnsureInfrastructure(document.Database, transaction);
-            RebuildWallRun(document.Database, transaction, mergeSurvivorRun, []);
+            RebuildWallRun(document.Database, transaction, closedLoopRun, []);
             transaction.Commit();
         }
         // The closed rectangle repeats its first vertex at the end and must be stored as a single
         // wall region with no width caps, because a closed loop has no free ends.
-        var closedWallRegionsMerged = CountWallRegions(document.Database, mergeSurvivorRun.RunId) == 1
-            && CountWallWidthCaps(document.Database, mergeSurvivorRun.RunId, 150) == 0;
+        var closedWallRegionsMerged = CountWallRegions(document.Database, closedLoopRun.RunId) == 1
+            && CountWallWidthCaps(document.Database, closedLoopRun.RunId, 150) == 0;
 
         var branchRunId = Guid.NewGuid().ToString("N");
         var branchRun = WallRunInfo.FromVertices(
@@ -94,7 +94,7 @@ internal static partial class SpatialDrawingService
             new WallContinuation(branchContinuation.Run, false, branchContinuation.Openings, Branch: true, branchAnchor, 0, 5000),
             [branchAnchor, new Point3d(30000, 35000, 0)]);
         var branchCounts = CountSpatialObjects(document.Database, branchRunId);
-        var branchSegment = TryFindWallContinuationAlongSegment(
+        var probeContinuation = TryFindWallContinuationAlongSegment(
             document.Database,
             new Point3d(27500, 28000, 0),
             new Point3d(27500, 32000, 0),
@@ -127,9 +127,9 @@ internal static partial class SpatialDrawingService
         var graphGestureChecks = graphMappings
             && materializedGraphMappings
             && branchCounts.WindowOpenings == 1
-            && branchSegment is not null
-            && branchSegment.Branch
-            && branchSegment.AnchorPoint.DistanceTo(new Point3d(27500, 30000, 0)) <= 0.01;
+            && probeContinuation is not null
+            && probeContinuation.Branch
+            && probeContinuation.AnchorPoint.DistanceTo(new Point3d(27500, 30000, 0)) <= 0.01;
 
         var firstMergeRunId = Guid.NewGuid().ToString("N");
         var firstMergeRun = WallRunInfo.FromVertices(
@@ -228,7 +228,7 @@ internal static partial class SpatialDrawingService
             finalCounts.WallEntities == 3,
             finalCounts.DoorOpenings == 1,
             finalCounts.WindowOpenings == 1,
-            miterChecks.Item1 && miterChecks.Item2 && miterChecks.Item3,
+            miterChecks.Straight && miterChecks.Bend && miterChecks.Acute,
             wallWidthCaps == 2,
             mergedEntityChecks,
             openingSegmentsPreserved,
@@ -273,12 +273,12 @@ internal static partial class SpatialDrawingService
                 }
             }
 
-            var didOpenCount = ReadOpenings(database, transaction, runId).Count;
+            var openingCount = ReadOpenings(database, transaction, runId).Count;
             // Each opening cuts the wall outline, adding two short edges the length of the wall
             // thickness at the cut, so two per opening are subtracted to leave only the true end
             // caps. Example: an open run with one window and one door has two end caps plus four
             // jamb edges, six in total; six minus two times two gives 2.
-            return capCount - (didOpenCount * 2);
+            return capCount - (openingCount * 2);
         }
     }
 
@@ -505,12 +505,12 @@ internal static partial class SpatialDrawingService
     internal static WallAuthorityIndexState ReadWallAuthorityIndexState(Database database, string runId)
     {
         using var transaction = database.TransactionManager.StartOpenCloseTransaction();
-        var mapping = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
+        var namedObjects = (DBDictionary)transaction.GetObject(database.NamedObjectsDictionaryId, OpenMode.ForRead);
         // These report whether the run still has entries in the wall-run dictionary and the
         // imported-id dictionary of the named objects dictionary. After an erase both are expected
         // to be gone for the target but present for the survivor.
-        var hasRunAuthority = DictionaryContains(mapping, transaction, WallRunDictionaryName, runId);
-        var hasStableIds = DictionaryContains(mapping, transaction, ImportedWallIdDictionaryName, runId);
+        var hasRunAuthority = DictionaryContains(namedObjects, transaction, WallRunDictionaryName, runId);
+        var hasStableIds = DictionaryContains(namedObjects, transaction, ImportedWallIdDictionaryName, runId);
         return new WallAuthorityIndexState(hasRunAuthority, hasStableIds);
     }
 }

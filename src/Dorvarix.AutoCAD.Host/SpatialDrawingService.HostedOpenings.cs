@@ -33,7 +33,7 @@ internal static partial class SpatialDrawingService
         var runs = new Dictionary<string, WallRunInfo>(StringComparer.Ordinal);
         var openingsByRun = new Dictionary<string, List<OpeningInfo>>(StringComparer.Ordinal);
         var touchedRuns = new HashSet<string>(StringComparer.Ordinal);
-        var restoredCount = 0;
+        var rehostedCount = 0;
         var unresolvedCount = 0;
         foreach (var objectId in unique)
         {
@@ -129,7 +129,7 @@ internal static partial class SpatialDrawingService
             // Only runs that received at least one accepted move are rebuilt. Restored blocks are
             // transformed in place and their run is left as it was.
             touchedRuns.Add(binding.RunId);
-            restoredCount++;
+            rehostedCount++;
         }
 
         foreach (var runId in touchedRuns)
@@ -146,13 +146,13 @@ internal static partial class SpatialDrawingService
         transaction.Commit();
         // The call is reported as a failure only when nothing was reattached and at least one
         // block was rejected. A mix of both is reported as success with a count of each.
-        if (restoredCount == 0 && unresolvedCount > 0)
+        if (rehostedCount == 0 && unresolvedCount > 0)
             return new OperationResult(false, "블록이 벽 끝·교차점 또는 다른 개구부와 겹쳐 원래 호스트 위치로 복원했습니다.");
         return new OperationResult(
             true,
             unresolvedCount == 0
-                ? $"이동한 블록 {restoredCount}개의 벽 절개와 치수를 다시 연결했습니다."
-                : $"블록 {restoredCount}개를 다시 연결했고, 유효하지 않은 {unresolvedCount}개는 원래 호스트 위치로 복원했습니다.");
+                ? $"이동한 블록 {rehostedCount}개의 벽 절개와 치수를 다시 연결했습니다."
+                : $"블록 {rehostedCount}개를 다시 연결했고, 유효하지 않은 {unresolvedCount}개는 원래 호스트 위치로 복원했습니다.");
 
         // Puts the block back at its stored segment and distance. It does nothing when the stored
         // segment index no longer exists in the run.
@@ -237,26 +237,26 @@ internal static partial class SpatialDrawingService
             BindHostedOpeningBlock(document, inserted.ObjectId, opening);
             // Same run id and wall length, but moved 2000 in Y. Rebuilding with the opening should
             // carry the bound block from (63000,20000) to (63000,22000) unrotated.
-            var dimensionedRun = WallRunInfo.FromVertices(
+            var movedRun = WallRunInfo.FromVertices(
                 runId,
                 new[] { new AcGe.Point3d(60000d, 22000d, 0d), new AcGe.Point3d(70000d, 22000d, 0d) },
                 150d);
             using (var documentLock = document.LockDocument())
             using (var transaction = document.Database.TransactionManager.StartTransaction())
             {
-                RebuildWallRun(document.Database, transaction, dimensionedRun, new[] { opening });
-                RebuildOpeningCarriers(document.Database, transaction, dimensionedRun, new[] { opening });
+                RebuildWallRun(document.Database, transaction, movedRun, new[] { opening });
+                RebuildOpeningCarriers(document.Database, transaction, movedRun, new[] { opening });
                 transaction.Commit();
             }
             bool verified;
             using (var transaction = document.Database.TransactionManager.StartOpenCloseTransaction())
             {
-                var inserted2 = transaction.GetObject(inserted.ObjectId, AcDb.OpenMode.ForRead) as AcDb.BlockReference;
-                verified = inserted2 is not null
-                    && TryReadHostedOpeningRecord(inserted2, transaction, out var readOpeningId)
+                var insertedBlock = transaction.GetObject(inserted.ObjectId, AcDb.OpenMode.ForRead) as AcDb.BlockReference;
+                verified = insertedBlock is not null
+                    && TryReadHostedOpeningRecord(insertedBlock, transaction, out var readOpeningId)
                     && readOpeningId == opening.OpeningId
-                    && (inserted2.Position.DistanceTo(new AcGe.Point3d(63000d, 22000d, 0d)) <= 0.01)
-                    && Math.Abs(inserted2.Rotation) <= 1e-9
+                    && (insertedBlock.Position.DistanceTo(new AcGe.Point3d(63000d, 22000d, 0d)) <= 0.01)
+                    && Math.Abs(insertedBlock.Rotation) <= 1e-9
                     && CountOpeningDimensions(document.Database, transaction, opening.RunId, opening.OpeningId) == 2;
             }
             BlockInsertionService.EraseTracked(document, inserted.ObjectId);

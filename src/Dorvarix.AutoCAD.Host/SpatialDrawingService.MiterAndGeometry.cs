@@ -248,8 +248,8 @@ internal static partial class SpatialDrawingService
     /// spike whose miter points must stay within four thicknesses of the corner.
     /// </summary>
     private static (
-        bool Simple,
-        bool Collinear,
+        bool Straight,
+        bool Bend,
         bool Acute)
         ValidateMiterExamples(double thickness)
     {
@@ -272,13 +272,13 @@ internal static partial class SpatialDrawingService
         };
         var limit = thickness * 4 + Epsilon;
         var sharpOffset = BuildMiteredOffsets(sharp, thickness);
-        var acuteLimit = sharpOffset.Left[1].DistanceTo(sharp[1]) <= limit &&
+        var sharpWithinLimit = sharpOffset.Left[1].DistanceTo(sharp[1]) <= limit &&
             sharpOffset.Right[1].DistanceTo(sharp[1]) <= limit;
-        var simple = new[]
+        var straight = new[]
         {
             new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(2000, 0, 0)
         };
-        var collinear = new[]
+        var bend = new[]
         {
             new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(1250, 1000, 0)
         };
@@ -287,9 +287,9 @@ internal static partial class SpatialDrawingService
             new Point3d(0, 0, 0), new Point3d(1000, 0, 0), new Point3d(1800, -300, 0)
         };
         return (
-            Valid(simple),
-            Valid(collinear),
-            Valid(acute) && acuteLimit);
+            Valid(straight),
+            Valid(bend),
+            Valid(acute) && sharpWithinLimit);
     }
 
     private static void EnsureInfrastructure(Database database, Transaction transaction)

@@ -85,8 +85,8 @@ internal static partial class SpatialDrawingService
                     if (segment.Length > Epsilon)
                     {
                         bool hasDocumentedParameter =
-                            fixture.HostParam is { } volatileHostParameter
-                            && double.IsFinite(volatileHostParameter);
+                            fixture.HostParam is { } hostParameter
+                            && double.IsFinite(hostParameter);
                         // A finite HostParam is a 0..1 ratio along the segment, clamped before
                         // use. For example, 0.25 on a 3000-unit segment gives 750. Without it, the
                         // picked position is projected onto the tangent and clamped to the
@@ -98,8 +98,8 @@ internal static partial class SpatialDrawingService
                                 .DotProduct(segment.Tangent), 0, segment.Length);
                         var center = segment.Start + segment.Tangent * along;
                         bool hasDocumentedOffset =
-                            fixture.HostOffsetMillimetres is { } volatileHostOffset
-                            && double.IsFinite(volatileHostOffset);
+                            fixture.HostOffsetMillimetres is { } hostOffset
+                            && double.IsFinite(hostOffset);
                         // A finite stored offset is used as is. Otherwise the signed cross product
                         // gives the perpendicular distance from the wall centreline, with the sign
                         // marking the side.
@@ -129,7 +129,7 @@ internal static partial class SpatialDrawingService
             WriteImportedFixtureHost(
                 block, transaction, fixture, markerHost, markerRatio, markerOffset);
         }
-        // Imported counts every fixture, including those that used a fallback asset or fallback
+        // Placed counts every fixture, including those that used a fallback asset or fallback
         // position.
         return (fixtures.Count, fallback, hostFallback);
     }
@@ -361,10 +361,10 @@ internal static partial class SpatialDrawingService
         // The clearance is measured from the opening's edge to the segment end on the chosen side.
         // For example, on length 3000 with Distance 1000 and Width 900, the left side gives 550
         // and the right side gives 1550.
-        double currentDraw = edgeSign < 0
+        double currentClearance = edgeSign < 0
             ? opening.Distance - opening.Width / 2
             : segment.Length - opening.Distance - opening.Width / 2;
-        double currentMillimetres = FromDrawingUnits(document.Database, currentDraw);
+        double currentMillimetres = FromDrawingUnits(document.Database, currentClearance);
 
         var valueOptions = new PromptDoubleOptions(
             $"\n새 여유 치수(mm) <{currentMillimetres:0.#}>: ")
@@ -379,12 +379,12 @@ internal static partial class SpatialDrawingService
             return new OperationResult(
                 true, "문·창문 위치 변경을 취소했습니다.");
 
-        double millimetres = ToDrawingUnits(document.Database, value.Value);
+        double clearance = ToDrawingUnits(document.Database, value.Value);
         // This inverts the formula above, turning the new clearance back into a centre distance
         // along the segment.
         double distance = edgeSign < 0
-            ? millimetres + opening.Width / 2
-            : segment.Length - millimetres - opening.Width / 2;
+            ? clearance + opening.Width / 2
+            : segment.Length - clearance - opening.Width / 2;
         // The opening's own id is excluded so it does not block its own new position.
         if (!CanPlaceOpening(document.Database, segment, distance,
             opening.Width, out var blocker, opening.OpeningId))

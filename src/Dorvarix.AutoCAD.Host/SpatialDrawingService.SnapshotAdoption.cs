@@ -27,25 +27,25 @@ internal static partial class SpatialDrawingService
         // and notes come out the same for the same snapshot.
         foreach (var group in snapshotWalls.GroupBy(item => item.Source.RunId, StringComparer.Ordinal).OrderBy(group => group.Key, StringComparer.Ordinal))
         {
-            var componentItems = ConnectedWallComponents(group.ToArray());
-            for (var componentIndex = 0; componentIndex < componentItems.Count; componentIndex++)
+            var components = ConnectedWallComponents(group.ToArray());
+            for (var componentIndex = 0; componentIndex < components.Count; componentIndex++)
             {
-                var componentsInRun = componentItems[componentIndex]
+                var componentWalls = components[componentIndex]
                     .OrderBy(item => item.Source.SegmentIndex)
                     .ThenBy(item => item.Source.Id, StringComparer.Ordinal)
                     .ToArray();
                 // A run that splits into several connected pieces gets a derived identifier per
                 // piece, numbered from 1 in component order, so each rebuilt run keeps a distinct
                 // RunId for the opening buckets.
-                var runId = componentItems.Count == 1
+                var runId = components.Count == 1
                     ? group.Key
                     : CadOpsSnapshotContract.OpaqueIdentifier(
                         $"{group.Key}.part{componentIndex + 1}",
                         "wallrun");
                 // The whole rebuilt run takes the thickness of its first segment after sorting,
                 // even if other snapshot walls differ.
-                var thickness = componentsInRun[0].Segment.Thickness;
-                var segments = componentsInRun.Select((item, segmentIndex) => new WallSegmentInfo(
+                var thickness = componentWalls[0].Segment.Thickness;
+                var segments = componentWalls.Select((item, segmentIndex) => new WallSegmentInfo(
                     runId,
                     segmentIndex,
                     item.Segment.Start,
@@ -64,13 +64,13 @@ internal static partial class SpatialDrawingService
                     thickness,
                     preserveOriginalBoundaries);
                 var stableIds = new Dictionary<int, string>();
-                for (var index = 0; index < componentsInRun.Length; index++)
+                for (var index = 0; index < componentWalls.Length; index++)
                 {
-                    stableIds[index] = componentsInRun[index].Source.Id;
+                    stableIds[index] = componentWalls[index].Source.Id;
                     // Each snapshot wall id maps to its run and its position in the sorted run,
                     // which is also the segment index openings and fixtures are placed on. A
                     // duplicate id keeps only the last mapping.
-                    hostsBySnapshotWallId[componentsInRun[index].Source.Id] = new SnapshotWallHost(run, index);
+                    hostsBySnapshotWallId[componentWalls[index].Source.Id] = new SnapshotWallHost(run, index);
                 }
 
                 rebuiltRuns.Add(new SnapshotRunBinding(run, stableIds));
@@ -81,26 +81,26 @@ internal static partial class SpatialDrawingService
             item => item.Run.RunId,
             _ => new List<OpeningInfo>(),
             StringComparer.Ordinal);
-        var outsideOpenings = 0;
+        var excludedOpenings = 0;
         var clampedOpenings = 0;
         foreach (var opening in snapshot.Openings)
         {
             if (!hostsBySnapshotWallId.TryGetValue(opening.ParentWallId, out var host))
             {
-                outsideOpenings++;
+                excludedOpenings++;
                 continue;
             }
 
             var wall = host.Run.Segments[host.SegmentIndex];
             // The setback is one millimetre in drawing units, but never below 1e-5, so a tiny unit
             // scale cannot collapse it to zero and let openings touch a wall end.
-            var edgeSetback = Math.Max(ToDrawingUnits(database, 1), 9.999999999999999e-06);
+            var edgeSetback = Math.Max(ToDrawingUnits(database, 1), Epsilon * 100);
             var fittableLength = wall.Length - edgeSetback * 2;
             // A wall must leave more than one setback of usable length after both end setbacks, or
             // no opening can be centred on it; such openings are counted as excluded, not clamped.
             if (fittableLength <= edgeSetback)
             {
-                outsideOpenings++;
+                excludedOpenings++;
                 continue;
             }
 
@@ -134,7 +134,7 @@ internal static partial class SpatialDrawingService
             // overlapping openings the one that comes first in snapshot order is kept.
             if (!CanPlaceOpening(wall, distance, width, bucket, out _, opening.Id))
             {
-                outsideOpenings++;
+                excludedOpenings++;
                 continue;
             }
 
@@ -181,9 +181,9 @@ internal static partial class SpatialDrawingService
         var placements = AdoptSnapshotFixtures(database, transaction, fixtures, catalog, hostsBySnapshotWallId);
         var materialPlacements = AdoptSnapshotMaterialFills(database, transaction, materialFills, catalog);
         var notes = new List<string>();
-        if (outsideOpenings > 0)
+        if (excludedOpenings > 0)
         {
-            notes.Add($"벽 구간과 맞지 않거나 겹친 개구부 {outsideOpenings}개 제외");
+            notes.Add($"벽 구간과 맞지 않거나 겹친 개구부 {excludedOpenings}개 제외");
         }
 
         if (clampedOpenings > 0)
@@ -285,7 +285,7 @@ internal static partial class SpatialDrawingService
             }
 
             if (!string.IsNullOrWhiteSpace(fill.LinkedZoneId)
-                && transaction.GetObject(result.HatchId, OpenMode.ForWrite, false) is Autodesk.AutoCAD.DatabaseServices.Hatch hatch)
+                && transaction.GetObject(result.HatchId, OpenMode.ForWrite, false) is Hatch hatch)
             {
                 WriteImportedMaterialFillZone(hatch, transaction, fill.LinkedZoneId);
             }

@@ -106,9 +106,9 @@ internal static partial class SpatialDrawingService
                     continue;
                 }
 
-                if (TryReadWallRunEntity(entity, out WallRunInfo? run))
+                if (TryReadWallRunEntity(entity, out WallRunInfo run))
                 {
-                    runs.TryAdd(run!.RunId, run);
+                    runs.TryAdd(run.RunId, run);
                 }
                 else if (TryReadWallSegment(entity, out WallSegmentInfo segment))
                 {
@@ -335,7 +335,7 @@ internal static partial class SpatialDrawingService
         var q = Cross(ac, ab) / denominator;
         // Both segment parameters must fall within 0..1, with about 1e-7 of slack. On a miss the
         // raw parameter is still returned.
-        if (p < -1e-7 || p > 1.0000001 || q < -1e-7 || q > 1.0000001)
+        if (p < -Epsilon || p > 1 + Epsilon || q < -Epsilon || q > 1 + Epsilon)
         {
             intersection = default;
             parameter = p;

@@ -56,7 +56,6 @@ internal static partial class SpatialDrawingService
             firstResult.Value,
             snapTolerance,
             null);
-        var connectedToExisting = initialContinuation is not null;
         if (initialContinuation is not null)
         {
             // When the path continues an existing run, it takes that run's thickness and ignores
@@ -198,7 +197,7 @@ internal static partial class SpatialDrawingService
 
     internal static CadOpsSnapshot CaptureOpsSnapshot(Document document, ProjectSummary project, DateTimeOffset capturedAt)
     {
-        using var lock_ = document.LockDocument();
+        using var documentLock = document.LockDocument();
         using var transaction = document.Database.TransactionManager.StartOpenCloseTransaction();
         Database database = document.Database;
         // Runs, segments and openings are sorted ordinally, so the same drawing always yields the
@@ -304,7 +303,7 @@ internal static partial class SpatialDrawingService
                         CadOpsSnapshotContract.SafeCatalogToken(hatchMetadata.Version, "unknown"),
                         CadOpsSnapshotContract.SafeCatalogToken(hatchMetadata.Category, "material.pattern"),
                         rings[0],
-                        rings.Skip(1).Cast<IReadOnlyList<CadOpsPoint>>().ToArray(),
+                        rings.Skip(1).ToArray(),
                         CadOpsSnapshotContract.Scalar(hatch.PatternScale),
                         ReadImportedMaterialFillZone(hatch, transaction)));
                     continue;
