@@ -319,9 +319,7 @@ internal static partial class SpatialDrawingService
     {
         using var documentLock = document.LockDocument();
         using var transaction = document.Database.TransactionManager.StartTransaction();
-        if ((transaction.GetObject(objectId, OpenMode.ForWrite)
-                as BlockReference)
-            is not { } reference)
+        if (transaction.GetObject(objectId, OpenMode.ForWrite) is not BlockReference reference)
         {
             throw new InvalidOperationException(
                 "삽입된 문·창문 블록을 다시 찾지 못했습니다.");
@@ -367,7 +365,7 @@ internal static partial class SpatialDrawingService
         // the target record holds its own data.
         var values = new ResultBuffer(rawValues
             .Select(value => new TypedValue(
-                (int)value.TypeCode,
+                value.TypeCode,
                 value.Value))
             .ToArray());
         if (targetDictionary.Contains(HostedOpeningRecordName))
@@ -627,8 +625,7 @@ internal static partial class SpatialDrawingService
             entity.Erase();
         }
 
-        // Offsets and text sizes are given in millimetre-like design values and converted to the
-        // drawing's units.
+        // Offsets and text sizes are given in millimetres and converted to the drawing's units.
         var offset = ToDrawingUnits(database, 350);
         for (var index = 0; index < run.Segments.Count; index += 1)
         {

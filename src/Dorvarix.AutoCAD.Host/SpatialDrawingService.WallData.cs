@@ -461,21 +461,20 @@ internal static partial class SpatialDrawingService
                 // Ten or more values mark the newer layout, which inserts a segment index at
                 // position 4 and moves distance, width, swing and hinge up one slot; the older
                 // layout defaults the segment to 0 and the asset to legacy.
-                var hasHostAxisRotation = values.Length >= 10;
+                var hasSegmentIndex = values.Length >= 10;
                 var openingId = values[2].Value.ToString()!;
-                var objectRunId = runId;
-                var segmentIndex = hasHostAxisRotation
+                var segmentIndex = hasSegmentIndex
                     ? Convert.ToInt32(values[4].Value)
                     : 0;
                 var kind = kindName == "door" ? OpeningKind.Door : OpeningKind.Window;
-                var distance = Convert.ToDouble(values[hasHostAxisRotation ? 5 : 4].Value);
-                var width = Convert.ToDouble(values[hasHostAxisRotation ? 6 : 5].Value);
-                var swingSide = Convert.ToInt32(values[hasHostAxisRotation ? 7 : 6].Value);
-                var hingeAtStart = Convert.ToInt32(values[hasHostAxisRotation ? 8 : 7].Value) == 1;
-                var assetId = hasHostAxisRotation ? values[9].Value?.ToString() ?? "" : "legacy";
+                var distance = Convert.ToDouble(values[hasSegmentIndex ? 5 : 4].Value);
+                var width = Convert.ToDouble(values[hasSegmentIndex ? 6 : 5].Value);
+                var swingSide = Convert.ToInt32(values[hasSegmentIndex ? 7 : 6].Value);
+                var hingeAtStart = Convert.ToInt32(values[hasSegmentIndex ? 8 : 7].Value) == 1;
+                var assetId = hasSegmentIndex ? values[9].Value?.ToString() ?? "" : "legacy";
                 var opening = new OpeningInfo(
                     openingId,
-                    objectRunId,
+                    runId,
                     segmentIndex,
                     kind,
                     distance,

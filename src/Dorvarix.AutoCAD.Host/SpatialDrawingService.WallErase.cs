@@ -46,7 +46,7 @@ internal static partial class SpatialDrawingService
         // Centre of the opening in world space: the segment start plus its along-segment distance.
         var center = sourceSegment.Start + sourceSegment.Tangent * opening.Distance;
         var halfWidth = opening.Width / 2.0;
-        var target0 = target.Segments
+        var bestCandidate = target.Segments
             .Select(segment => new
             {
                 Segment = segment,
@@ -63,13 +63,13 @@ internal static partial class SpatialDrawingService
             .First();
         // Even the best candidate cannot hold the full width. This means a wall crosses inside the
         // opening, so the opening is not remapped.
-        if (target0.Projected < halfWidth - GraphTolerance(target.Thickness) ||
-            target0.Projected > target0.Segment.Length - halfWidth + GraphTolerance(target.Thickness))
+        if (bestCandidate.Projected < halfWidth - GraphTolerance(target.Thickness) ||
+            bestCandidate.Projected > bestCandidate.Segment.Length - halfWidth + GraphTolerance(target.Thickness))
         {
             throw new InvalidOperationException("문·창문 범위 안에서 벽체가 교차합니다. 개구부를 옮긴 뒤 T/X 접합해 주세요.");
         }
 
-        var targetSegment = target0.Segment;
+        var targetSegment = bestCandidate.Segment;
         // A negative dot product means the target runs against the source. Distance is already
         // measured along the target, but swing and hinge must flip.
         var reversed = sourceSegment.Tangent.DotProduct(targetSegment.Tangent) < 0;
@@ -77,7 +77,7 @@ internal static partial class SpatialDrawingService
         {
             RunId = target.RunId,
             SegmentIndex = targetSegment.SegmentIndex,
-            Distance = target0.Projected,
+            Distance = bestCandidate.Projected,
             SwingSide = reversed ? -opening.SwingSide : opening.SwingSide,
             HingeAtStart = reversed ? !opening.HingeAtStart : opening.HingeAtStart
         };
@@ -94,14 +94,14 @@ internal static partial class SpatialDrawingService
                 continue;
             }
 
-            var spatialKind = TryReadSpatialHeader(entity, out var kind, out _, out var ownerRunId);
-            // `is` binds tighter than `&&`, so this reads as spatialKind && (kind is one of the
-            // three).
-            spatialKind = spatialKind && kind is "wall" or "door" or "window";
+            // `is` binds tighter than `&&`, so this reads as header && (kind is one of the three).
+            var isSpatial =
+                TryReadSpatialHeader(entity, out var kind, out _, out var ownerRunId) &&
+                kind is "wall" or "door" or "window";
             // An entity belongs to the affected runs by its own header, or as a wall dimension or
             // an opening dimension that names one of them.
             var affected =
-                (spatialKind && affectedRunIds.Contains(ownerRunId)) ||
+                (isSpatial && affectedRunIds.Contains(ownerRunId)) ||
                 (TryReadWallDimension(entity, out var dimensionRunId, out _) && affectedRunIds.Contains(dimensionRunId)) ||
                 (TryReadOpeningDimension(entity, out var openingDimensionRunId, out _, out _) && affectedRunIds.Contains(openingDimensionRunId));
             if (!affected)
@@ -414,9 +414,10 @@ internal static partial class SpatialDrawingService
                 continue;
             }
 
-            var spatialKind = TryReadSpatialHeader(entity, out var kind, out _, out var ownerRunId);
-            spatialKind = spatialKind && kind is "wall" or "door" or "window";
-            var affected = spatialKind && affectedRunIds.Contains(ownerRunId);
+            var isSpatial =
+                TryReadSpatialHeader(entity, out var kind, out _, out var ownerRunId) &&
+                kind is "wall" or "door" or "window";
+            var affected = isSpatial && affectedRunIds.Contains(ownerRunId);
             affected |= TryReadWallDimension(entity, out var dimensionRunId, out _) &&
                         affectedRunIds.Contains(dimensionRunId);
             affected |= TryReadOpeningDimension(
