@@ -23,18 +23,18 @@ internal static class BlockInsertionService
         ApplicationServices.Document document,
         AssetDefinition asset)
     {
-        var promptSelect = document.Editor.GetPoint($"\n{asset.DisplayName} 배치 위치 클릭: ");
-        if (promptSelect.Status != EditorInput.PromptStatus.OK)
+        var pointResult = document.Editor.GetPoint($"\n{asset.DisplayName} 배치 위치 클릭: ");
+        if (pointResult.Status != EditorInput.PromptStatus.OK)
             return new OperationResult(false, "블록 삽입을 취소했습니다.");
 
         if (asset.AutoHostsToWall)
         {
             // Wall-hosted assets go through the hosted placement path and ignore the rotation
             // default used below.
-            return SpatialDrawingService.PlaceHostedAssetAt(document, asset, promptSelect.Value);
+            return SpatialDrawingService.PlaceHostedAssetAt(document, asset, pointResult.Value);
         }
 
-        return InsertAt(document, asset, promptSelect.Value, 0);
+        return InsertAt(document, asset, pointResult.Value, 0);
     }
 
     public static OperationResult InsertAt(
@@ -268,7 +268,8 @@ internal static class BlockInsertionService
     }
 
     /// <summary>
-    /// Returns the specific source transform applied to a native BlockReference.
+    /// Returns a managed reference's placement as its caller sees it: the anchor in world
+    /// coordinates, and the rotation and scale with the source transform taken out.
     /// </summary>
     internal static ExternalPlacementTransform ReadExternalPlacementTransform(
         DatabaseServices.BlockReference reference,
@@ -409,10 +410,10 @@ internal static class BlockInsertionService
         // The old source rotation and scale are removed here because AppendManagedReference adds
         // the new asset's own source rotation and scale again. Without this step a replacement
         // would compound both.
-        var sourceRotation = oldReference.Rotation - placement.SourceRotation;
+        var callerRotation = oldReference.Rotation - placement.SourceRotation;
         // DivideScale leaves a component as it is when the stored source component is near zero,
         // so corrupt metadata cannot cause a division by zero.
-        var sourceScale = DivideScale(oldReference.ScaleFactors, placement.SourceScale);
+        var callerScale = DivideScale(oldReference.ScaleFactors, placement.SourceScale);
         var owner = (DatabaseServices.BlockTableRecord)transaction.GetObject(
             oldReference.OwnerId,
             DatabaseServices.OpenMode.ForWrite);
@@ -431,8 +432,8 @@ internal static class BlockInsertionService
             owner,
             asset,
             worldAnchor,
-            sourceRotation,
-            sourceScale,
+            callerRotation,
+            callerScale,
             layerId: oldReference.LayerId,
             normal: oldReference.Normal);
         if (preserveDynamicValues)

@@ -5,8 +5,8 @@ using Dorvarix.Cad.Core;
 namespace Dorvarix.AutoCAD.Host;
 
 /// <summary>
-/// 現在圖面の Named Objects に保存された DORVARIX import binding を直接讀む。
-/// 複數 binding・舊形式・他 project・revision 不一致は block にする。
+/// Reads the DORVARIX import binding stored in the current drawing's named objects directly.
+/// Several bindings, an old format, another project or a revision mismatch block the operation.
 /// </summary>
 internal static class CadDrawingProjectBindingValidator {
     private const string KeyPrefix = "DORVARIX_IMPORT_";

@@ -139,12 +139,12 @@ internal static class CadLocalRepository
         // space.
         using (var removalTransaction = materializedDatabase.TransactionManager.StartTransaction()) {
             var materializedBlockTable = (BlockTable)removalTransaction.GetObject(materializedDatabase.BlockTableId, OpenMode.ForRead);
-            foreach (var layoutId in materializedBlockTable.Cast<ObjectId>())
+            foreach (var recordId in materializedBlockTable.Cast<ObjectId>())
             {
-                if (removalTransaction.GetObject(layoutId, OpenMode.ForRead) is not BlockTableRecord layout) continue;
+                if (removalTransaction.GetObject(recordId, OpenMode.ForRead) is not BlockTableRecord blockRecord) continue;
                 // The ids are copied to an array before erasing so the record is not enumerated
                 // while it changes.
-                foreach (var entityId in layout.Cast<ObjectId>().Where(id => !id.IsNull && !id.IsErased).ToArray())
+                foreach (var entityId in blockRecord.Cast<ObjectId>().Where(id => !id.IsNull && !id.IsErased).ToArray())
                 {
                     if (removalTransaction.GetObject(entityId, OpenMode.ForRead, false) is not Entity entity) continue;
                     if (entity is Hatch || string.Equals(entity.Layer, MaterialBoundaryLayer, StringComparison.OrdinalIgnoreCase)) { entity.UpgradeOpen(); entity.Erase(); }

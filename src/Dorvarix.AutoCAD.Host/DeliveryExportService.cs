@@ -79,8 +79,8 @@ internal static class DeliveryExportService
     private static void CloneModelSpace(Database source, Database destination)
     {
         using var transaction = source.TransactionManager.StartOpenCloseTransaction();
-        var sourceLayouts = (BlockTable)transaction.GetObject(source.BlockTableId, OpenMode.ForRead);
-        var sourceModelSpace = (BlockTableRecord)transaction.GetObject(sourceLayouts[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+        var sourceBlockTable = (BlockTable)transaction.GetObject(source.BlockTableId, OpenMode.ForRead);
+        var sourceModelSpace = (BlockTableRecord)transaction.GetObject(sourceBlockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);
         var objects = new ObjectIdCollection(sourceModelSpace.Cast<ObjectId>().ToArray());
         if (objects.Count > 0)
         {

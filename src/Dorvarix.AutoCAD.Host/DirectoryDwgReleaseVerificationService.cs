@@ -111,7 +111,7 @@ internal static class DirectoryDwgReleaseVerificationService
                     throw new InvalidDataException("release_drawing_units_not_millimetres");
                 using var transaction = database.TransactionManager.StartOpenCloseTransaction();
                 state = DirectoryDwgScaleNormalizationService.ReadScaleState(
-                    DirectoryDwgScaleNormalizationService.ReadOnlySingleModelSpaceReference(database, transaction),
+                    DirectoryDwgScaleNormalizationService.ReadSingleModelSpaceReference(database, transaction),
                     transaction,
                     "millimetres");
                 transaction.Commit();

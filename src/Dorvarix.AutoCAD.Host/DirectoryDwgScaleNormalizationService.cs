@@ -95,7 +95,7 @@ internal static class DirectoryDwgScaleNormalizationService
 
                 using (var transaction = source.TransactionManager.StartTransaction())
                 {
-                    var reference = ReadOnlySingleModelSpaceReference(source, transaction);
+                    var reference = ReadSingleModelSpaceReference(source, transaction);
                     before = ReadScaleState(reference, transaction, "metres");
                     // Absolute values are used so mirrored references (negative factors) are
                     // accepted. Zero, NaN, infinite or near-zero scales are rejected.
@@ -150,7 +150,7 @@ internal static class DirectoryDwgScaleNormalizationService
 
                 // This pass only reads, so a lightweight open-close transaction is enough.
                 using var transaction = saved.TransactionManager.StartOpenCloseTransaction();
-                after = ReadScaleState(ReadOnlySingleModelSpaceReference(saved, transaction), transaction, "millimetres");
+                after = ReadScaleState(ReadSingleModelSpaceReference(saved, transaction), transaction, "millimetres");
                 transaction.Commit();
             }
 
@@ -240,7 +240,7 @@ internal static class DirectoryDwgScaleNormalizationService
             blockers);
     }
 
-    internal static BlockReference ReadOnlySingleModelSpaceReference(Database database, Transaction transaction)
+    internal static BlockReference ReadSingleModelSpaceReference(Database database, Transaction transaction)
     {
         var blockTable = (BlockTable)transaction.GetObject(database.BlockTableId, OpenMode.ForRead);
         var model = (BlockTableRecord)transaction.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForRead);

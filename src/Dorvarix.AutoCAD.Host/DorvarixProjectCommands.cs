@@ -106,7 +106,7 @@ public sealed class DorvarixProjectCommands
         var token = await session.EnsureAccessTokenAsync(cancellationToken);
         var pushed = await session.Api.PushCadCommitAsync(project, commit, CadLocalRepository.DrawingPath(commit), CadLocalRepository.OpsSnapshotPath(commit), token, cancellationToken);
         CadLocalRepository.MarkPushed(commit, pushed.RemoteCommitId, pushed.Status ?? "");
-        var reported = "";
+        var telemetryNote = "";
         try
         {
             await session.Telemetry.SendAsync(token, new PrivacySafeTelemetryEvent("cad.commit.pushed", DateTimeOffset.UtcNow, new Dictionary<string, string>
@@ -119,10 +119,10 @@ public sealed class DorvarixProjectCommands
         }
         catch (HttpRequestException)
         {
-            reported = " · 사용 기록을 보내지 못했습니다";
+            telemetryNote = " · 사용 기록을 보내지 못했습니다";
         }
 
-        return new OperationResult(true, $"푸시했습니다 · 원격 커밋 {pushed.RemoteCommitId} ({pushed.Status}) · 정본 {pushed.CanonicalRevisionId}{reported}");
+        return new OperationResult(true, $"푸시했습니다 · 원격 커밋 {pushed.RemoteCommitId} ({pushed.Status}) · 정본 {pushed.CanonicalRevisionId}{telemetryNote}");
     }
 
     private static void WithProject(string capability, Func<Document, DorvarixCadSession, ProjectSummary, OperationResult?> job) =>

@@ -44,7 +44,7 @@ public sealed class DirectoryDwgTests : IDisposable
         saved.ReadDwgFile(At("out/chair.dwg"), FileShare.Read, true, "");
         using (var transaction = saved.TransactionManager.StartOpenCloseTransaction())
         {
-            var reference = DirectoryDwgScaleNormalizationService.ReadOnlySingleModelSpaceReference(saved, transaction);
+            var reference = DirectoryDwgScaleNormalizationService.ReadSingleModelSpaceReference(saved, transaction);
             Assert.Equal((UnitsValue.Millimeters, 1000.0, 2.0), (saved.Insunits, reference.ScaleFactors.X, reference.Position.X));
         }
         var loose = DirectoryDwgJson.Read<DirectoryDwgNormalizationResult>(At("out/normalization.json"))!.Items[1];
