@@ -118,8 +118,9 @@ internal static class DirectoryDwgReleaseVerificationService
             }
 
             // Scale factors take the normaliser's scale tolerance, extents its millimetre tolerance.
-            if (!Near(state.ScaleX, expected.ScaleX, 1e-9, 1e-12) || !Near(state.ScaleY, expected.ScaleY, 1e-9, 1e-12)
-                || !Near(state.ScaleZ, expected.ScaleZ, 1e-9, 1e-12)
+            if (!Near(state.ScaleX, expected.ScaleX, DirectoryDwgScaleNormalizationService.ScaleTolerance, 1e-12)
+                || !Near(state.ScaleY, expected.ScaleY, DirectoryDwgScaleNormalizationService.ScaleTolerance, 1e-12)
+                || !Near(state.ScaleZ, expected.ScaleZ, DirectoryDwgScaleNormalizationService.ScaleTolerance, 1e-12)
                 || !Near(state.Width, expected.Width, 0.01, 1e-6) || !Near(state.Depth, expected.Depth, 0.01, 1e-6))
                 throw new InvalidDataException("release_scale_state_mismatch");
             if (state.IsDynamic != expected.IsDynamic

@@ -13,7 +13,7 @@ using System.Text;
 /// </summary>
 internal static class DirectoryDwgScaleNormalizationService
 {
-    private const double ScaleTolerance = 1e-9;
+    internal const double ScaleTolerance = 1e-9;
     private const double MetresToMillimetres = 1000.0;
 
     internal static DirectoryDwgNormalizationResult Normalize(string sourceDirectory, string outputDirectory)
